@@ -175,6 +175,32 @@ namespace BRAVINO.Services
         }
 
         /// <summary>
+        /// MAC address of the first physical network adapter, read through WMI; "" when WMI
+        /// gives none or cannot be read.
+        /// </summary>
+        private static string GetMacAddress()
+        {
+            try
+            {
+                using var searcher = new ManagementObjectSearcher(
+                    "SELECT MACAddress FROM Win32_NetworkAdapter WHERE PhysicalAdapter = True AND MACAddress IS NOT NULL");
+                foreach (var adapter in searcher.Get())
+                {
+                    using (adapter)
+                    {
+                        var mac = adapter["MACAddress"]?.ToString();
+                        if (!string.IsNullOrEmpty(mac))
+                            return mac;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return "";
+        }
+
+        /// <summary>
         /// A read or parse failure returns false and leaves CurrentLicense as it was. A file
         /// containing JSON null sets it to null.
         /// </summary>

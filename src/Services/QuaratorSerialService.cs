@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BRAVINO.Transport;
+using BRAVINO.Interfaces;
 using System.Globalization;
 using System.IO.Ports;
 using System.Threading;
