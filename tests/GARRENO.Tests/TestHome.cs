@@ -19,5 +19,8 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        // The server stand-in that .ci/run starts, unless the run names another.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GARRENO_SERVER")))
+            Environment.SetEnvironmentVariable("GARRENO_SERVER", "https://127.0.0.1:18443");
     }
 }
