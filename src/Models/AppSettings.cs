@@ -299,6 +299,21 @@ namespace BRAVINO.Models
         /// <summary>Tryb debug — wyświetla wszystkie rozpoznane frazy w okienku z tłem.</summary>
         public bool VoiceDebugMode { get; set; }
 
+        // Odczyty: nastawy obok pomiarów, automatyczne mA/mW i miejsca po przecinku (0 = format modelu)
+        public bool ShowSetpointsInReadings { get; set; }
+        public bool AutoScaleMeasurementUnits { get; set; }
+        public int VoltageReadingDecimalPlaces { get; set; }
+        public int CurrentReadingDecimalPlaces { get; set; }
+        public int PowerReadingDecimalPlaces { get; set; }
+
+        // OBS: eksport telemetrii i sterowanie wyjściem
+        public bool ObsExportEnabled { get; set; }
+        public bool ObsControlEnabled { get; set; }
+
+        // Skórka ("Classic" albo "DarkPremium") i kolory nadpisane w Dark Premium (nazwa właściwości → #AARRGGBB)
+        public string SkinName { get; set; } = "Classic";
+        public Dictionary<string, string> PremiumColors { get; set; } = new();
+
         // Presety (nowy format ze stanem enabled)
         public List<PresetData> Presets { get; set; } = new()
         {

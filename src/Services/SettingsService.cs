@@ -114,6 +114,14 @@ public class SettingsService
             s.PresetsPosition       = Get(d, "PRESETS_POS", "Bottom");
             s.TransparentChartBg    = GetBool(d, "TRANSPARENT_CHART", false);
             s.PollingIntervalMs     = GetInt(d, "POLLING_MS", 50);
+            s.ShowSetpointsInReadings = GetBool(d, "SHOW_SETPOINTS", false);
+            s.AutoScaleMeasurementUnits = GetBool(d, "AUTO_UNITS", false);
+            s.VoltageReadingDecimalPlaces = GetInt(d, "V_DECIMALS", 0);
+            s.CurrentReadingDecimalPlaces = GetInt(d, "A_DECIMALS", 0);
+            s.PowerReadingDecimalPlaces = GetInt(d, "W_DECIMALS", 0);
+            s.SkinName              = Get(d, "SKIN", "Classic");
+            s.ObsExportEnabled      = GetBool(d, "OBS_EXPORT", false);
+            s.ObsControlEnabled     = GetBool(d, "OBS_CONTROL", false);
 
             // Protections
             s.OvpEnabled            = GetBool(d, "OVP_ENABLED", false);
@@ -222,6 +230,10 @@ public class SettingsService
             s.Col7 = colors.GetValueOrDefault("COL7", s.Col7);
             s.Col8 = colors.GetValueOrDefault("COL8", s.Col8);
             s.DisplayOutlineColor = colors.GetValueOrDefault("DISPLAY_OUTLINE_COLOR", s.DisplayOutlineColor);
+            // Dark Premium colours: PREMIUM.<property>=<hex>
+            foreach (var kv in colors)
+                if (kv.Key.StartsWith("PREMIUM.", System.StringComparison.OrdinalIgnoreCase))
+                    s.PremiumColors[kv.Key["PREMIUM.".Length..]] = kv.Value;
             // This is set on every successful parse, including for a file with no watermark
             // section. The next Save will then always write a [watermark] section.
             s.WatermarkExplicit = true; // Loaded from file - preserve on resave
@@ -383,6 +395,20 @@ public class SettingsService
 
             // [alerts] i [voice] zawsze emitowane - nawet gdy aktualna wartość to default.
             lines.Add("");
+            lines.Add($"[readings]");
+            lines.Add($"SHOW_SETPOINTS={s.ShowSetpointsInReadings}");
+            lines.Add($"AUTO_UNITS={s.AutoScaleMeasurementUnits}");
+            lines.Add($"V_DECIMALS={s.VoltageReadingDecimalPlaces}");
+            lines.Add($"A_DECIMALS={s.CurrentReadingDecimalPlaces}");
+            lines.Add($"W_DECIMALS={s.PowerReadingDecimalPlaces}");
+            lines.Add($"SKIN={s.SkinName}");
+
+            lines.Add("");
+            lines.Add($"[obs]");
+            lines.Add($"OBS_EXPORT={s.ObsExportEnabled}");
+            lines.Add($"OBS_CONTROL={s.ObsControlEnabled}");
+
+            lines.Add("");
             lines.Add($"[alerts]");
             lines.Add($"ALERT_SOUNDS_ENABLED={s.AlertSoundsEnabled}");
             lines.Add($"ALERT_CURRENT_PCT={s.AlertCurrentThresholdPct}");
@@ -499,6 +525,10 @@ public class SettingsService
                 $"",
                 $"DISPLAY_OUTLINE_COLOR={s.DisplayOutlineColor}",
             };
+            lines.Add("");
+            lines.Add("[PREMIUM]");
+            foreach (var kv in s.PremiumColors)
+                lines.Add($"PREMIUM.{kv.Key}={kv.Value}");
 
             WriteAllLinesAtomic(ColorsPath, lines, Encoding.UTF8);
         }

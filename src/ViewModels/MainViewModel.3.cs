@@ -179,7 +179,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // Chart additions
-    private bool _isChartRecording;
     public bool IsChartRecording
     {
         get => _isChartRecording;
@@ -193,7 +192,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // Window Mode
-    private string _windowMode;
     public string WindowMode
     {
         get => _windowMode;
@@ -231,7 +229,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // Presets expand/collapse
-    private bool _presetsExpanded = false;
     public bool PresetsExpanded
     {
         get => _presetsExpanded;
@@ -240,14 +237,12 @@ public partial class MainViewModel : BaseViewModel
     public string PresetsToggleGlyph => _presetsExpanded ? "▼" : "►";
 
     // Presets placement in the main layout
-    private bool _showPresetsInMain = false;
     public bool ShowPresetsInMain
     {
         get => _showPresetsInMain;
         set { SetProperty(ref _showPresetsInMain, value); OnPropertyChanged(nameof(PresetsAtTop)); OnPropertyChanged(nameof(PresetsAtBottom)); SaveSettings(); }
     }
 
-    private string _presetsPosition = "Top";
     public string PresetsPosition
     {
         get => _presetsPosition;
@@ -263,7 +258,6 @@ public partial class MainViewModel : BaseViewModel
 
     // --- MIN/MAX indicator ---
 
-    private bool _showMinMaxIndicator;
     public bool ShowMinMaxIndicator
     {
         get => _showMinMaxIndicator;
@@ -272,13 +266,10 @@ public partial class MainViewModel : BaseViewModel
         set { SetProperty(ref _showMinMaxIndicator, value); if (!value) ShowMinMax = false; SaveSettings(); }
     }
 
-    private bool _showMinMaxLive;
     public bool ShowMinMaxLive { get => _showMinMaxLive; set { SetProperty(ref _showMinMaxLive, value); SaveSettings(); } }
 
-    private bool _rememberLastUsage;
     public bool RememberLastUsage { get => _rememberLastUsage; set { SetProperty(ref _rememberLastUsage, value); SaveSettings(); } }
 
-    private bool _showSetpointsInReadings;
     public bool ShowSetpointsInReadings
     {
         get => _showSetpointsInReadings;
@@ -297,7 +288,6 @@ public partial class MainViewModel : BaseViewModel
     public bool SetpointsInReadingsVisible => ShowSetpointsInReadings && IsChartRecording;
 
     // --- Power Panel ---
-    private bool _showPowerPanel;
     public bool ShowPowerPanel
     {
         get => _showPowerPanel;
@@ -311,7 +301,6 @@ public partial class MainViewModel : BaseViewModel
     public GridLength SpacerColWidth => _showPowerPanel ? new GridLength(8) : new GridLength(0);
 
     // --- Chart Y-axis ---
-    private bool _chartYBelowZero;
     public bool ChartYBelowZero
     {
         get => _chartYBelowZero;
@@ -319,7 +308,6 @@ public partial class MainViewModel : BaseViewModel
     }
     public double ChartMinY => _chartYBelowZero ? -0.2 : 0.0;
 
-    private double _chartMaxVoltage;
     public double ChartMaxVoltage
     {
         get => _chartMaxVoltage;
@@ -367,7 +355,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- Transparent Chart Background ---
-    private bool _transparentChartBg;
     public bool TransparentChartBg
     {
         get => _transparentChartBg;
@@ -389,14 +376,12 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- OVP: Overvoltage Protection ---
-    private bool _ovpEnabled;
     public bool OvpEnabled
     {
         get => _ovpEnabled;
         set { SetProperty(ref _ovpEnabled, value); OnPropertyChanged(nameof(OvpTooltip)); OnPropertyChanged(nameof(OvpIconVisible)); SaveSettings(); }
     }
 
-    private double _ovpLimit;
     public double OvpLimit
     {
         get => _ovpLimit;
@@ -406,7 +391,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- OCP: Overcurrent Protection ---
-    private bool _ocpEnabled;
     public bool OcpEnabled
     {
         get => _ocpEnabled;
@@ -419,13 +403,11 @@ public partial class MainViewModel : BaseViewModel
     public bool LockButtonVisible => !IsAnyRiden;
 
     // ---- Lock Mode During Run ----
-    private bool _allowVoltageAdjustDuringRun;
     public bool AllowVoltageAdjustDuringRun
     {
         get => _allowVoltageAdjustDuringRun;
         set { SetProperty(ref _allowVoltageAdjustDuringRun, value); OnPropertyChanged(nameof(VoltageButtonsEnabled)); SaveSettings(); }
     }
-    private bool _allowCurrentAdjustDuringRun;
     public bool AllowCurrentAdjustDuringRun
     {
         get => _allowCurrentAdjustDuringRun;
@@ -438,7 +420,6 @@ public partial class MainViewModel : BaseViewModel
     public bool VoltageButtonsEnabled => IsLicenseValid && (!IsOutputOn || _allowVoltageAdjustDuringRun);
     public bool CurrentButtonsEnabled => IsLicenseValid && (!IsOutputOn || _allowCurrentAdjustDuringRun);
 
-    private double _ocpLimit;
     public double OcpLimit
     {
         get => _ocpLimit;
@@ -458,13 +439,11 @@ public partial class MainViewModel : BaseViewModel
         : Lang["TIP_OCP_DISABLED"];
 
     // OVP/OCP input fields in popup
-    private string _ovpLimitInput;
     public string OvpLimitInput
     {
         get => _ovpLimitInput;
         set => SetProperty(ref _ovpLimitInput, value);
     }
-    private string _ocpLimitInput;
     public string OcpLimitInput
     {
         get => _ocpLimitInput;
@@ -472,14 +451,12 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- Soft Limiter (App-side only, clamps setpoints before sending) ---
-    private bool _softVoltageLimitEnabled;
     public bool SoftVoltageLimitEnabled
     {
         get => _softVoltageLimitEnabled;
         set { SetProperty(ref _softVoltageLimitEnabled, value); ApplySoftLimitsToSetpoints(); SaveSettings(); }
     }
 
-    private double _softVoltageLimit;
     public double SoftVoltageLimit
     {
         get => _softVoltageLimit;
@@ -488,28 +465,24 @@ public partial class MainViewModel : BaseViewModel
         set { SetProperty(ref _softVoltageLimit, Math.Max(0, value)); ApplySoftLimitsToSetpoints(); SaveSettings(); }
     }
 
-    private string _softVoltageLimitInput;
     public string SoftVoltageLimitInput
     {
         get => _softVoltageLimitInput;
         set => SetProperty(ref _softVoltageLimitInput, value);
     }
 
-    private bool _softCurrentLimitEnabled;
     public bool SoftCurrentLimitEnabled
     {
         get => _softCurrentLimitEnabled;
         set { SetProperty(ref _softCurrentLimitEnabled, value); ApplySoftLimitsToSetpoints(); SaveSettings(); }
     }
 
-    private double _softCurrentLimit;
     public double SoftCurrentLimit
     {
         get => _softCurrentLimit;
         set { SetProperty(ref _softCurrentLimit, Math.Max(0, value)); ApplySoftLimitsToSetpoints(); SaveSettings(); }
     }
 
-    private string _softCurrentLimitInput;
     public string SoftCurrentLimitInput
     {
         get => _softCurrentLimitInput;
@@ -553,22 +526,16 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- Chart Tooltip ---
-    private bool _showChartTooltip;
     public bool ShowChartTooltip { get => _showChartTooltip; set { SetProperty(ref _showChartTooltip, value); SaveSettings(); } }
 
-    private bool _showTooltipCurrent;
     public bool ShowTooltipCurrent { get => _showTooltipCurrent; set { SetProperty(ref _showTooltipCurrent, value); SaveSettings(); } }
 
-    private bool _showTooltipVoltage;
     public bool ShowTooltipVoltage { get => _showTooltipVoltage; set { SetProperty(ref _showTooltipVoltage, value); SaveSettings(); } }
 
-    private bool _showTooltipPower;
     public bool ShowTooltipPower { get => _showTooltipPower; set { SetProperty(ref _showTooltipPower, value); SaveSettings(); } }
 
-    private bool _showXAxisLabels;
     public bool ShowXAxisLabels { get => _showXAxisLabels; set { SetProperty(ref _showXAxisLabels, value); SaveSettings(); } }
 
-    private bool _showLeftAxis = true;
     public bool ShowLeftAxis 
     { 
         get => _showLeftAxis; 
@@ -596,7 +563,6 @@ public partial class MainViewModel : BaseViewModel
     };
 
     /// <summary>Step between X-axis labels (1 = every sample, 10 = every 10th sample).</summary>
-    private int _gridStepX = 1;
     public int GridStepX
     {
         get => _gridStepX;
@@ -606,7 +572,6 @@ public partial class MainViewModel : BaseViewModel
     }
 
     // --- Settings Panel ---
-    private bool _settingsPanelVisible;
     /// <summary>
     /// Panel visibility is not saved, unlike most options here.
     /// </summary>
@@ -615,12 +580,7 @@ public partial class MainViewModel : BaseViewModel
     public string ToggleSettingsGlyph => _settingsPanelVisible ? "\uE76D" : "\uE76C";
 
     // --- Chart ---
-    private double[] _chartCurrent = new double[ChartCapacity];
-    private double[] _chartVoltage = new double[ChartCapacity];
-    private double[] _chartVoltageOrig = new double[ChartCapacity];
-    private int _chartCount;
     private int _chartIndex;
-    private int _chartIntervalMs;
     private double _chartMaxCurrent;
     private double _chartMaxPower;
     private double _chartMinVoltage;
@@ -635,7 +595,6 @@ public partial class MainViewModel : BaseViewModel
     public int TotalSamplesAdded { get; private set; }
 
     // --- Info Overlay ---
-    private bool _showInfoOverlay;
     public bool ShowInfoOverlay { get => _showInfoOverlay; set => SetProperty(ref _showInfoOverlay, value); }
 
     // --- Commands ---

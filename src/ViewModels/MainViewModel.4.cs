@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Collections.ObjectModel;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -14,6 +15,7 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using BRAVINO.MVVM;
 using BRAVINO.Models;
+using BRAVINO.Interfaces;
 using BRAVINO.Services;
 using Microsoft.Win32;
 
@@ -288,10 +290,13 @@ namespace BRAVINO.ViewModels
             // Protection flags start cleared after loading settings, whatever was saved.
             OvpActive = false;
             OcpActive = false;
+            // The licence is validated against the server at start; the update check waits for it.
+            _licenseService = new LicenseService(ServerEndpoints.UrlsFor("/api/licence_check.php").First());
+            _licenseInitTask = InitializeLicenseAsync();
             // The update check runs on a pool thread after a 3 s delay and is not awaited, so the
             // constructor returns immediately.
             if (_autoUpdate)
-                Task.Run(async () => { await Task.Delay(3000); await CheckForUpdateAsync(true); });
+                Task.Run(async () => { await Task.Delay(3000); await _licenseInitTask; await CheckForUpdateAsync(true); });
 
             // Runs on the UI dispatcher every 100 ms, so SnapshotAndRender always executes on the
             // UI thread, apart from the polling loop.

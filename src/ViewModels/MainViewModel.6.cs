@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using BRAVINO.Models;
 using BRAVINO.MVVM;
 using BRAVINO.Services;
-using ScottPlot;
 
 namespace BRAVINO.ViewModels;
 
@@ -433,7 +432,7 @@ public partial class MainViewModel : BaseViewModel
         try { if (IsConnected && _quaratorService is not null) await _quaratorService.SetOvpStateAsync(_ovpEnabled); } catch { }
     }
 
-    private async void SendOvpLimitAsync()
+    private async Task SendOvpLimitAsync()
     {
         try { if (IsConnected && _quaratorService is not null) await _quaratorService.SetOvpLimitAsync(_ovpLimit); } catch { }
     }
@@ -443,7 +442,7 @@ public partial class MainViewModel : BaseViewModel
         try { if (IsConnected && _quaratorService is not null) await _quaratorService.SetOcpStateAsync(_ocpEnabled); } catch { }
     }
 
-    private async void SendOcpLimitAsync()
+    private async Task SendOcpLimitAsync()
     {
         try { if (IsConnected && _quaratorService is not null) await _quaratorService.SetOcpLimitAsync(_ocpLimit); } catch { }
     }

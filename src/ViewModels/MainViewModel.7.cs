@@ -180,9 +180,9 @@ public partial class MainViewModel : BaseViewModel
             var setValues = await _quaratorService.ReadSetValuesAsync();
             // The 0.0051 tolerance accepts readback rounded to 0.01, e.g. 5.00 V requested and
             // 4.995 V read back passes (difference 0.005). The output must also still read OFF.
-            var confirmed = setValues.Voltage.HasValue && setValues.Current.HasValue &&
-                            Math.Abs(setValues.Voltage.Value - requestedValues.Voltage) <= 0.0051 &&
-                            Math.Abs(setValues.Current.Value - requestedValues.Current) <= 0.0051 &&
+            var confirmed = setValues.voltage.HasValue && setValues.current.HasValue &&
+                            Math.Abs(setValues.voltage.Value - requestedValues.Voltage) <= 0.0051 &&
+                            Math.Abs(setValues.current.Value - requestedValues.Current) <= 0.0051 &&
                             !await _quaratorService.GetOutputStateAsync();
             PublishObsSnapshot();
             // An unconfirmed preset is reported, never retried.

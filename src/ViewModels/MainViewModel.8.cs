@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BRAVINO.Hardware;
-using BRAVINO.Licensing;
 using BRAVINO.Models;
 using BRAVINO.MVVM;
 
@@ -158,6 +156,5 @@ namespace BRAVINO.ViewModels
             }
         }
 
-        private sealed partial record ObsReading(double? Voltage, double? Current, bool? OutputOn, long Tick);
     }
 }

@@ -12,11 +12,9 @@ namespace BRAVINO.ViewModels
 {
     public partial class MainViewModel : BaseViewModel
     {
-        private sealed record ObsReading(double? Voltage, double? Current, bool? OutputOn, long Tick);
-
         // ── Connection and polling ────────────────────────────────────────────
 
-        private async Task OnPlotTick(object? sender, EventArgs? e)
+        private async Task PollDeviceAsync()
         {
             if (!IsConnected || _pollingBusy || _pollSuppressed) return;
             // Overlapping ticks return at the guard while a read is in flight; the finally always

@@ -885,4 +885,83 @@ public partial class MainViewModel : BaseViewModel
     private int _currentReadingDecimalPlaces;
     private int _powerReadingDecimalPlaces;
     private bool _autoScaleMeasurementUnits;
+
+    public bool VoiceModelDownloading
+    {
+        get => _voiceModelDownloading;
+        private set
+        {
+            SetProperty(ref _voiceModelDownloading, value);
+            DownloadVoiceModelCommand?.RaiseCanExecuteChanged();
+            OnPropertyChanged(nameof(VoiceModelExistsPl));
+            OnPropertyChanged(nameof(VoiceModelExists));
+            OnPropertyChanged(nameof(VoiceModelButtonText));
+        }
+    }
+
+    public int VoiceModelDownloadPct
+    {
+        get => _voiceModelDownloadPct;
+        private set => SetProperty(ref _voiceModelDownloadPct, value);
+    }
+
+    public string VoiceModelButtonText => VoiceModelDownloading ? "Pobieranie..."
+        : VoiceModelExistsPl ? "Pobierz ponownie" : "Pobierz model PL";
+
+    // ── EN model status properties ──
+
+    public string? VoiceModelStatusEn
+    {
+        get => _voiceModelStatusEn;
+        private set => SetProperty(ref _voiceModelStatusEn, value);
+    }
+
+    public bool VoiceModelDownloadingEn
+    {
+        get => _voiceModelDownloadingEn;
+        private set
+        {
+            SetProperty(ref _voiceModelDownloadingEn, value);
+            DownloadVoiceModelEnCommand?.RaiseCanExecuteChanged();
+            OnPropertyChanged(nameof(VoiceModelExistsEn));
+            OnPropertyChanged(nameof(VoiceModelButtonTextEn));
+        }
+    }
+
+    public int VoiceModelDownloadPctEn
+    {
+        get => _voiceModelDownloadPctEn;
+        private set => SetProperty(ref _voiceModelDownloadPctEn, value);
+    }
+
+    public string VoiceModelButtonTextEn => VoiceModelDownloadingEn ? "Pobieranie..."
+        : VoiceModelExistsEn ? "Pobierz ponownie" : "Pobierz model EN";
+
+    /// <summary>
+    /// Fallback między hostami dla modeli głosowych: kolejne adresy są próbowane
+    /// przy błędzie HTTP, timeoucie lub błędzie połączenia.
+    /// </summary>
+    private static async Task<System.Net.Http.HttpResponseMessage> GetFromAnyHostAsync(
+        System.Net.Http.HttpClient client, string path)
+    {
+        Exception? lastEx = null;
+        // Hosts are tried in order. A non-success status is kept as the last error and its
+        // response is disposed before moving on. Only the response headers are awaited, so the
+        // caller streams the body and must dispose the returned response.
+        foreach (var url in ServerEndpoints.UrlsFor(path))
+        {
+            try
+            {
+                var resp = await client.GetAsync(url,
+                    System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                if (resp.IsSuccessStatusCode) return resp;
+                lastEx = new System.Net.Http.HttpRequestException($"{url} → HTTP {(int)resp.StatusCode}");
+                resp.Dispose();
+            }
+            catch (Exception ex) { lastEx = ex; continue; }
+        }
+        // If every host fails, the last failure is rethrown. If there were no endpoints at all, a
+        // generic "no server response" error is thrown.
+        throw lastEx ?? new System.Net.Http.HttpRequestException("Brak odpowiedzi serwera");
+    }
 }

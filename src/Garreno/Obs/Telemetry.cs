@@ -2,10 +2,12 @@ namespace Garreno.Obs;
 
 using System.Text.Json;
 
-/// <summary>Name of the local pipe that the OBS overlay reads telemetry from.</summary>
+/// <summary>Names of the local pipes that the OBS overlay reads telemetry from and sends control to.</summary>
 public static class ObsPipe
 {
     public const string Name = "garreno-obs-telemetry";
+    /// <summary>The control pipe beside it (ObsControlServer).</summary>
+    public const string ControlName = Name + "-control";
 }
 
 /// <summary>
