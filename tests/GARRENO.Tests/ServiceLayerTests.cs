@@ -7,6 +7,7 @@ using Xunit;
 
 namespace GARRENO.Tests;
 
+[Collection("settings")]
 public class SettingsTests
 {
     [Fact]
