@@ -159,9 +159,7 @@ public partial class MainViewModel : BaseViewModel
     public bool RidenCurrentRange6A => _ridenCurrentRange6A;
     public bool RidenCurrentRange12A => !_ridenCurrentRange6A;
     public string RidenRangeText => _ridenCurrentRange6A ? "6A" : "12A";
-    public string RidenRangeTooltip => _ridenCurrentRange6A
-        ? "Zakres prądu 6 A (0.1 mA) — kliknij, aby przełączyć na 12 A"
-        : "Zakres prądu 12 A (1 mA) — kliknij, aby przełączyć na 6 A";
+    public string RidenRangeTooltip => _ridenCurrentRange6A ? Lang["TIP_RANGE_6A"] : Lang["TIP_RANGE_12A"];
     public Brush RidenRangeColor => !IsConnectedRidenPrecision
         ? new SolidColorBrush(Color.FromRgb(0x77, 0x77, 0x77))
         : _ridenCurrentRange6A ? new SolidColorBrush(Color.FromRgb(0xFF, 0x99, 0x33))
