@@ -318,8 +318,7 @@ public partial class MainViewModel : BaseViewModel
         s.Col6 = ColorToHex(_col6);
         s.Col7 = ColorToHex(_col7);
         s.Col8 = ColorToHex(_col8);
-        if (!(_deviceModel == DeviceModel.RD6018 && s.SelectedDeviceModel == "RD6012P"))
-            s.SelectedDeviceModel = _deviceModel.ToString();
+        // SelectedDeviceModel is kept in step by SetDeviceModel, the only place the model changes.
         s.RidenSlaveAddress = _ridenSlaveAddress;
         s.RidenCurrentRange6A = _ridenCurrentRange6A;
         s.ConnectionType = _isLan ? "LAN" : "USB";
@@ -554,12 +553,8 @@ public partial class MainViewModel : BaseViewModel
         {
             try { if (File.Exists(tempZip)) File.Delete(tempZip); } catch { }
             try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, recursive: true); } catch { }
+            // The Downloading setters re-raise the model's existence and button text.
             Busy(false);
-            OnPropertyChanged(nameof(VoiceModelExistsPl));
-            OnPropertyChanged(nameof(VoiceModelExistsEn));
-            OnPropertyChanged(nameof(VoiceModelExists));
-            OnPropertyChanged(nameof(VoiceModelButtonText));
-            OnPropertyChanged(nameof(VoiceModelButtonTextEn));
             OnPropertyChanged(nameof(VoiceCanEnable));
         }
     }
