@@ -616,9 +616,12 @@ public partial class MainViewModel : BaseViewModel
         private set
         {
             if (!SetProperty(ref _isDownloadingUpdate, value)) return;
-            CheckForUpdateCommand?.RaiseCanExecuteChanged();
-            InstallUpdateCommand?.RaiseCanExecuteChanged();
-            ShowUpdateConfirmCommand?.RaiseCanExecuteChanged();
+            OnUiThread(() =>
+            {
+                CheckForUpdateCommand?.RaiseCanExecuteChanged();
+                InstallUpdateCommand?.RaiseCanExecuteChanged();
+                ShowUpdateConfirmCommand?.RaiseCanExecuteChanged();
+            });
         }
     }
 

@@ -159,7 +159,12 @@ public partial class MainViewModel : BaseViewModel
                         // Slow serial mode is only for plain KA3005 strings. "QUARATOR KA3005P"
                         // enables it, while a string containing "KA3005PS" or "KWR" leaves it off.
                         var isKa3005 = model.Contains("KA3005") && !model.Contains("KA3005PS") && !model.Contains("KWR");
-                        (_quaratorService as QuaratorSerialService)?.SetSerialSlowMode(isKa3005);
+                        if (_quaratorService is QuaratorSerialService serialService)
+                        {
+                            serialService.SetSerialSlowMode(isKa3005);
+                            serialService.IsKWR102 = IsKWR102;
+                            serialService.CurrentDecimals = _deviceModel == DeviceModel.KA3010PS ? 2 : 3;
+                        }
                     }
 
                     if (!IsLanMode)
@@ -246,6 +251,8 @@ public partial class MainViewModel : BaseViewModel
                     OnPropertyChanged(nameof(OcpIconColor));
                     await _quaratorService.SetOvpStateAsync(false);
                     await _quaratorService.SetOcpStateAsync(false);
+                    await _quaratorService.SetOvpLimitAsync(_ovpLimit);
+                    await _quaratorService.SetOcpLimitAsync(_ocpLimit);
 
                     // Remember last usage: only apply stored values if device set values are zero
                     var deviceHasVoltage = vset.HasValue && vset.Value > 0;

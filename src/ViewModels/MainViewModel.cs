@@ -231,6 +231,7 @@ public partial class MainViewModel : BaseViewModel
         LangService.Instance.Load(lang);
         OnPropertyChanged(nameof(SelectedLanguage));
         OnPropertyChanged(nameof(ConnectionStatusText));
+        OnPropertyChanged(nameof(DeviceStatusText));
         OnPropertyChanged(nameof(ConnectButtonText));
         OnPropertyChanged(nameof(OutputButtonText));
         OnPropertyChanged(nameof(PanelLockTooltip));
