@@ -40,6 +40,7 @@ namespace BRAVINO
             vm.UpdateChartStyleAction = DrawChart;
             vm.RefreshChartSkin = DrawChart;
             vm.ApplySkinToWindow(this);
+            vm.ApplyWindowMode(vm.WindowMode);
             DeviceModelBox.SelectedItem = vm.IsRD6018 ? DeviceModel.RD6018 : vm.IsKWR102 ? DeviceModel.KWR102 : (object?)null;
             if (!double.IsNaN(vm.WindowLeft) && !double.IsNaN(vm.WindowTop))
             {

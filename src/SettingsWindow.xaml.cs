@@ -244,10 +244,10 @@ namespace BRAVINO
             {
                 if (Vm == null) return;
                 if (sender is not Button b) return;
-                // The scheme number comes from the button Tag ("1"–"6"). A non-numeric tag makes
-                // the click do nothing.
+                // The scheme number comes from the button Tag ("1"–"6") and scheme n is index n-1.
+                // A non-numeric tag makes the click do nothing.
                 if (!int.TryParse(b.Tag?.ToString(), out int n)) return;
-                Vm.ApplyColorScheme(n);
+                Vm.ApplyColorScheme(n - 1);
             }
             catch (Exception) { }
         }
@@ -411,6 +411,7 @@ namespace BRAVINO
                     // Pushes the normalized text into the preset's Voltage immediately, so the
                     // stored preset matches what the box shows.
                     tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                    Vm.SaveSettings();
                 }
             }
             catch (Exception) { }
@@ -429,6 +430,7 @@ namespace BRAVINO
                     v = Math.Round(Math.Max(0, Math.Min(Vm.MaxCurrent, v)), 3);
                     tb.Text = v.ToString("0.000");
                     tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                    Vm.SaveSettings();
                 }
             }
             catch (Exception) { }
@@ -936,13 +938,13 @@ namespace BRAVINO
 
         private void ApplySettingsScheme_Click(object sender, RoutedEventArgs e)
         {
-            // Load scheme n into the Settings theme
+            // Load scheme n (Tag "1"–"6", index n-1) into the Settings theme
             try
             {
                 if (sender is not Button btn) return;
                 if (!int.TryParse(btn.Tag?.ToString(), out int n)) return;
                 if (Vm == null) return;
-                Vm.ApplySettingsColorScheme(n);
+                Vm.ApplySettingsColorScheme(n - 1);
                 // Forces a layout pass so the whole scheme repaints at once.
                 UpdateLayout();
             }

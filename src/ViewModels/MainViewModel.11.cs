@@ -387,7 +387,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>"narrow" gives the main window its narrow width, any other mode the full one.</summary>
-    private void ApplyWindowMode(string mode)
+    public void ApplyWindowMode(string mode)
     {
         OnPropertyChanged(nameof(IsWindowCompact));
         OnPropertyChanged(nameof(IsWindowNarrow));
@@ -434,6 +434,7 @@ public partial class MainViewModel : BaseViewModel
         _watermarkImagePath = path;
         _watermarkUseImageMode = true;
         _watermarkText = string.Empty;
+        _settings.WatermarkExplicit = true;
         LoadWatermarkImage();
         SaveSettings();
     }
