@@ -159,11 +159,11 @@ public partial class MainViewModel : BaseViewModel
                         // Slow serial mode is only for plain KA3005 strings. "QUARATOR KA3005P"
                         // enables it, while a string containing "KA3005PS" or "KWR" leaves it off.
                         var isKa3005 = model.Contains("KA3005") && !model.Contains("KA3005PS") && !model.Contains("KWR");
+                        // CurrentDecimals stays as built: both models detected here take 3.
                         if (_quaratorService is QuaratorSerialService serialService)
                         {
                             serialService.SetSerialSlowMode(isKa3005);
                             serialService.IsKWR102 = IsKWR102;
-                            serialService.CurrentDecimals = _deviceModel == DeviceModel.KA3010PS ? 2 : 3;
                         }
                     }
 
