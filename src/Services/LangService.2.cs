@@ -72,8 +72,8 @@ public class LangService : INotifyPropertyChanged
         else
         {
             _d = Parse(iniPath);
-            // bundled keys override the user file; defaults only fill missing keys
-            foreach (var kv in bundled) _d[kv.Key] = kv.Value;
+            // bundled keys and defaults only fill keys missing from the user file
+            foreach (var kv in bundled) if (!_d.ContainsKey(kv.Key)) _d[kv.Key] = kv.Value;
             // Defaults run last and only fill gaps, so a key present in either file keeps that
             // value. This pass is what lets an old or partial user file pick up keys added to the
             // built-in tables.

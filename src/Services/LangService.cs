@@ -37,8 +37,8 @@ namespace BRAVINO.Services
 
         /// <summary>
         /// Replaces the current texts with those for lang and writes the merged set back to AppData
-        /// before notifying bindings. The precedence is shipped file over user file over built-ins,
-        /// with built-ins filling only gaps. File errors are not caught here and reach the caller.
+        /// before notifying bindings. The precedence is user file over shipped file over built-ins,
+        /// with the shipped file and built-ins filling only gaps. File errors are not caught here and reach the caller.
         /// </summary>
         public void Load(string lang)
         {
@@ -64,8 +64,7 @@ namespace BRAVINO.Services
             // (poprawki ktore moglyby byc w pliku zainstalowanym lub brakowac w ogole)
             var binLangFile = Path.Combine(AppContext.BaseDirectory,
                                            "Languages", lang.ToLowerInvariant() + ".ini");
-            // Stays empty when no shipped file exists, which makes the override loop below do
-            // nothing.
+            // Stays empty when no shipped file exists, which makes the fill loop below do nothing.
             var binDefaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (File.Exists(binLangFile))
                 binDefaults = Parse(binLangFile);
@@ -81,14 +80,13 @@ namespace BRAVINO.Services
             }
             else
             {
-                // The user's file is the base. Every key that also exists in the shipped Languages
-                // file is then overwritten with the shipped value, so a manual edit survives only
-                // for keys the shipped file lacks. Built-in texts fill only the keys still missing
-                // after both.
+                // The user's file is the base, so a manual edit survives. Keys it lacks are taken
+                // from the shipped Languages file, and built-in texts fill only the keys still
+                // missing after both.
                 _d = Parse(iniPath);
 
-                // Nadpisz wpisami z bin/Languages/ (takze nowymi, ktory nie istnieje w pliku)
-                foreach (var kv in binDefaults) _d[kv.Key] = kv.Value;
+                // Uzupelnij wpisami z bin/Languages/, ktorych nie ma w pliku
+                foreach (var kv in binDefaults) if (!_d.ContainsKey(kv.Key)) _d[kv.Key] = kv.Value;
 
                 // Dodaj ewentualne wpisy hardcoded ktore nadal brakuja
                 foreach (var kv in hardcoded)

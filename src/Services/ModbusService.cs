@@ -152,9 +152,10 @@ namespace BRAVINO.Services
 
                 _isConnected = false;
                 _lastStatus = null;
-                // Model and status cache are reset here, but IsRD6012P and CurrentRange6A keep
-                // their values across a disconnect.
+                // Model, precision flag and status cache are reset here, so the next unit is scaled
+                // by its own detection; CurrentRange6A keeps its value across a disconnect.
                 _currentModel = "RD6018"; // Reset to default
+                IsRD6012P = false;
                 // Resetting the counter brings back the verbose dumps and TX/RX logging for the
                 // next session's first reads.
                 _statusReadCount = 0;

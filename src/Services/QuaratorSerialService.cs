@@ -352,11 +352,11 @@ namespace BRAVINO.Services
             try
             {
                 if (!IsConnected) return;
-                // These three writes bypass the queue, so a voltage or current still waiting there
-                // can reach the supply after this call and overwrite the values sent here.
-                await SendNoResponseInternalAsync(CmdVSet(voltage));
-                await SendNoResponseInternalAsync(CmdISet(current));
-                await SendNoResponseInternalAsync(CmdOutOn);
+                // The three writes go through the same FIFO queue as SetVoltage/SetCurrent, so a
+                // value still waiting there is sent before them and cannot overwrite them.
+                EnqueueCommand(CmdVSet(voltage));
+                EnqueueCommand(CmdISet(current));
+                EnqueueCommand(CmdOutOn);
             }
             finally { _lock.Release(); }
         }
@@ -443,11 +443,10 @@ namespace BRAVINO.Services
                     var stateCmd = "OVP?";
                     var state = await QueryInternalAsync(stateCmd);
                     bool enabled = state.Contains("ON", StringComparison.OrdinalIgnoreCase);
-                    // The same OVP? query is sent twice, so the enabled flag and the limit are
-                    // taken from two separate replies; enabled is true when the first reply
-                    // contains "ON", and the limit parses only when the second reply is a bare
-                    // number.
-                    var lim = await QueryInternalAsync(stateCmd);
+                    // One OVP? reply holds both: enabled is true when it contains "ON", and the
+                    // limit is the number left once the ON/OFF word and separators are taken out.
+                    var lim = state.Replace("OFF", "", StringComparison.OrdinalIgnoreCase)
+                        .Replace("ON", "", StringComparison.OrdinalIgnoreCase).Trim(' ', ',', ';', ':');
                     double? limit = null;
                     // A comma is turned into a dot before parsing, so either decimal separator in
                     // the reply is accepted.
@@ -481,11 +480,10 @@ namespace BRAVINO.Services
                     var stateCmd = "OCP?";
                     var state = await QueryInternalAsync(stateCmd);
                     bool enabled = state.Contains("ON", StringComparison.OrdinalIgnoreCase);
-                    // The same OCP? query is sent twice, so the enabled flag and the limit are
-                    // taken from two separate replies; enabled is true when the first reply
-                    // contains "ON", and the limit parses only when the second reply is a bare
-                    // number.
-                    var lim = await QueryInternalAsync(stateCmd);
+                    // One OCP? reply holds both: enabled is true when it contains "ON", and the
+                    // limit is the number left once the ON/OFF word and separators are taken out.
+                    var lim = state.Replace("OFF", "", StringComparison.OrdinalIgnoreCase)
+                        .Replace("ON", "", StringComparison.OrdinalIgnoreCase).Trim(' ', ',', ';', ':');
                     double? limit = null;
                     if (double.TryParse(lim.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                         limit = d;

@@ -89,6 +89,7 @@ namespace BRAVINO.Services
             if (_stream == null) return string.Empty;
             try
             {
+                while (_stream.DataAvailable) await _stream.ReadAsync(new byte[256]);
                 await WriteCoreAsync(command);
                 return await ReadLineAsync();
             }
@@ -105,6 +106,7 @@ namespace BRAVINO.Services
             if (_stream == null) return null;
             try
             {
+                while (_stream.DataAvailable) await _stream.ReadAsync(new byte[256]);
                 await WriteCoreAsync(command);
                 var buf = new byte[1];
                 using var cts = new CancellationTokenSource(2000);

@@ -92,6 +92,8 @@ internal class TcpTransport : IPowerSupplyTransport, IDisposable
         if (_stream is null) return string.Empty;
         try
         {
+            // A late reply to an earlier, timed-out query is dropped, so it is not taken as this one's.
+            while (_stream.DataAvailable) await _stream.ReadAsync(new byte[256]);
             await WriteCoreAsync(command);
             return await ReadLineAsync();
         }
@@ -112,6 +114,7 @@ internal class TcpTransport : IPowerSupplyTransport, IDisposable
         if (_stream is null) return null;
         try
         {
+            while (_stream.DataAvailable) await _stream.ReadAsync(new byte[256]);
             await WriteCoreAsync(command);
             var buf = new byte[1];
             using var cts = new CancellationTokenSource(2_000);

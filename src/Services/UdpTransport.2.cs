@@ -90,6 +90,7 @@ namespace BRAVINO.Services
                 {
                     if (!ct.IsCancellationRequested)
                         Log($"ReceiveLoop ERR: {ex.GetType().Name}: {ex.Message}");
+                    if (ex is SocketException && !ct.IsCancellationRequested) continue;
                     break;
                 }
             }

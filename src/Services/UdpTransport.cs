@@ -88,6 +88,9 @@ internal class UdpTransport : IPowerSupplyTransport, IDisposable
             {
                 if (!ct.IsCancellationRequested)
                     Log("ReceiveLoop ERR: " + ex.GetType().Name + ": " + ex.Message);
+                // A socket error such as a connection-reset report after a send to a closed port
+                // is transient: the loop goes on receiving.
+                if (ex is SocketException && !ct.IsCancellationRequested) continue;
                 break;
             }
         }

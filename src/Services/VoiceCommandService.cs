@@ -321,6 +321,7 @@ public sealed class VoiceCommandService : IDisposable
         if (!_running) return;
         _running = false;
         CleanupAudio();
+        DisposeModels(); // Start wczytuje modele ponownie
         ReleaseVoiceOwnership(); // zwalnia zamek pliku, pozwala następnej instancji zacząć nasłuch
         RaiseStatus("Wyłączone");
         LogService.Write("[Voice] Zatrzymano");
@@ -456,11 +457,14 @@ public sealed class VoiceCommandService : IDisposable
     private static bool ContainsPhrase(string text, string phrase)
     {
         if (string.IsNullOrEmpty(phrase)) return false;
-        int i = text.IndexOf(phrase, StringComparison.Ordinal);
-        if (i < 0) return false;
-        bool before = i == 0 || text[i - 1] == ' ';
-        bool after  = i + phrase.Length == text.Length || text[i + phrase.Length] == ' ';
-        return before && after;
+        // Każde wystąpienie — pierwsze może leżeć wewnątrz dłuższego słowa.
+        for (int i = text.IndexOf(phrase, StringComparison.Ordinal); i >= 0; i = text.IndexOf(phrase, i + 1, StringComparison.Ordinal))
+        {
+            bool before = i == 0 || text[i - 1] == ' ';
+            bool after  = i + phrase.Length == text.Length || text[i + phrase.Length] == ' ';
+            if (before && after) return true;
+        }
+        return false;
     }
 
     /// <summary>
@@ -470,11 +474,13 @@ public sealed class VoiceCommandService : IDisposable
     {
         if (string.IsNullOrEmpty(word)) return false;
 
-        int i = text.IndexOf(word, StringComparison.Ordinal);
-        if (i < 0) return false;
-        bool beforeOk = i == 0 || text[i - 1] == ' ';
-        bool afterOk  = i + word.Length == text.Length || text[i + word.Length] == ' ';
-        return beforeOk && afterOk;
+        for (int i = text.IndexOf(word, StringComparison.Ordinal); i >= 0; i = text.IndexOf(word, i + 1, StringComparison.Ordinal))
+        {
+            bool beforeOk = i == 0 || text[i - 1] == ' ';
+            bool afterOk  = i + word.Length == text.Length || text[i + word.Length] == ' ';
+            if (beforeOk && afterOk) return true;
+        }
+        return false;
     }
 
     // ── Czytanie frazy użytkownika z voice.ini ──────────────────────
@@ -499,8 +505,8 @@ public sealed class VoiceCommandService : IDisposable
     }
 
     /// <summary>
-    /// Wczytuje frazy START/STOP z %AppData%\Garreno\voice.ini. Brak pliku lub plik bez fraz PL:
-    /// → tworzony jest plik domyślny.
+    /// Wczytuje frazy START/STOP z %AppData%\Garreno\voice.ini. Brak pliku lub plik bez sekcji
+    /// fraz → tworzony jest plik domyślny.
     /// </summary>
     private void LoadUserPhrases()
     {
@@ -517,9 +523,10 @@ public sealed class VoiceCommandService : IDisposable
             }
             else
             {
-                // Plik może być pusty / nieparsowalny — sprawdź czy zawiera frazy z PL:.
+                // Plik może być pusty / nieparsowalny — sprawdź czy ma sekcję fraz (frazy PL:, EN: lub bez prefiksu).
                 string existing = File.ReadAllText(iniPath);
-                if (existing.IndexOf("PL:", StringComparison.OrdinalIgnoreCase) < 0)
+                if (!System.Text.RegularExpressions.Regex.IsMatch(existing, @"^\s*\[\s*(START|STOP|OUTPUT_ON|OUTPUT_OFF)\s*\]",
+                        System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     // Brak fraz → podmień plik na domyślny (user nie musi ręcznie usuwać)
                     string backup = iniPath + ".bak";

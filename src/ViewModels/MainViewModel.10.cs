@@ -276,7 +276,7 @@ public partial class MainViewModel : BaseViewModel
                 if (!value && _voiceService != null)
                 {
                     StopVoiceService();
-                    _voiceMuted = false;
+                    VoiceMuted = false;
                 }
             }
         }
@@ -609,7 +609,7 @@ public partial class MainViewModel : BaseViewModel
             else
             {
                 StopVoiceService();
-                _voiceMuted = false;
+                VoiceMuted = false;
                 VoiceDebugPanelVisible = false;
             }
         }

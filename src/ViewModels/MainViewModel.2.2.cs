@@ -493,18 +493,18 @@ public void ApplySettingsColorScheme(int index)
             foreach (double step in VoltageAxisSteps)
             {
                 // Takes the first step at least as large as both the headroom target and the
-                // actual voltage. If none qualifies, nominalV stays at the first step.
+                // actual voltage. If none qualifies, the check below sets nominalV.
                 if (step >= Math.Max(target, actualV))
                 {
                     nominalV = step;
                     break;
                 }
             }
-            // The actual voltage exceeds every step, so 10% is added above it. Example: 40 V
-            // actual gives 44.
-            if (nominalV < actualV)
+            // No step covers the target or the actual voltage, so the target is used, or the
+            // actual voltage with 10% added above it when higher. Example: 70 V actual gives 77.
+            if (nominalV < Math.Max(target, actualV))
             {
-                nominalV = actualV * 1.1;
+                nominalV = Math.Max(target, actualV * 1.1);
             }
             // The axis maximum is one twentieth of the nominal value. Example: a nominal 20 gives
             // 1.0.

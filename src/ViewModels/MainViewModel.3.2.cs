@@ -296,8 +296,8 @@ namespace BRAVINO.ViewModels
             // Repeats the command's CanExecute test, because the connection state can change
             // between enabling the button and the click.
             if (!IsConnected || !OvpEnabled) return;
-            // The flag flips before the device call. If the call throws, the error is shown but
-            // OvpActive stays flipped, so the UI can disagree with the device.
+            // The flag flips before the device call. If the call throws, the error is shown and
+            // OvpActive flips back, so the UI keeps the device's state.
             OvpActive = !OvpActive;
             try
             {
@@ -305,6 +305,7 @@ namespace BRAVINO.ViewModels
             }
             catch (Exception ex)
             {
+                OvpActive = !OvpActive;
                 MessageBox.Show($"OVP error: {ex.Message}", ".: K0R@Dus :.");
             }
         }
@@ -312,8 +313,8 @@ namespace BRAVINO.ViewModels
         private async Task ToggleOcpAsync()
         {
             if (!IsConnected || !OcpEnabled) return;
-            // Same order as for OVP: the local state changes first, and a device error only leads
-            // to a message box.
+            // Same order as for OVP: the local state changes first, and a device error flips it
+            // back and leads to a message box.
             OcpActive = !OcpActive;
             try
             {
@@ -321,6 +322,7 @@ namespace BRAVINO.ViewModels
             }
             catch (Exception ex)
             {
+                OcpActive = !OcpActive;
                 MessageBox.Show($"OCP error: {ex.Message}", ".: K0R@Dus :.");
             }
         }
@@ -427,7 +429,7 @@ namespace BRAVINO.ViewModels
         /// It only ever lowers a value; raising or disabling a cap leaves the setpoints as they
         /// are.
         /// </summary>
-        private void ApplySoftLimitsToSetpoints()
+        private async void ApplySoftLimitsToSetpoints()
         {
             double clampedVoltage = ClampToSoftVoltage(SetVoltage);
             // This is a strict less-than, so a setpoint already at or under the cap is not written
@@ -437,7 +439,8 @@ namespace BRAVINO.ViewModels
                 SetVoltage = clampedVoltage;
                 SetVoltageInput = SetVoltage.ToString(VoltageFormat);
                 if (IsConnected)
-                    _ = _quaratorService.SetVoltageAsync(SetVoltage);
+                    try { await _quaratorService.SetVoltageAsync(SetVoltage); }
+                    catch (Exception ex) { System.Windows.MessageBox.Show("Soft limit error: " + ex.Message, ".: K0R@Dus :."); }
             }
 
             double clampedCurrent = ClampToSoftCurrent(SetCurrent);
@@ -446,7 +449,8 @@ namespace BRAVINO.ViewModels
                 SetCurrent = clampedCurrent;
                 SetCurrentInput = SetCurrent.ToString(CurrentFormat);
                 if (IsConnected)
-                    _ = _quaratorService.SetCurrentAsync(SetCurrent);
+                    try { await _quaratorService.SetCurrentAsync(SetCurrent); }
+                    catch (Exception ex) { System.Windows.MessageBox.Show("Soft limit error: " + ex.Message, ".: K0R@Dus :."); }
             }
         }
 

@@ -341,9 +341,10 @@ public partial class MainViewModel : BaseViewModel
             if (s >= Math.Max(idealMax, maxV)) { scaleMax = s; break; }
         }
 
-        // Guarantee: actualVoltage must never exceed scaleMax
-        if (scaleMax < actV)
-            scaleMax = actV * 1.1;
+        // Guarantee: when no step reaches the target, the setpoint with its headroom and the
+        // actual voltage plus 10 % are covered
+        if (scaleMax < Math.Max(idealMax, actV))
+            scaleMax = Math.Max(idealMax, actV * 1.1);
 
         // Internal rendering uses scaleMax/20
         double chartYMax = scaleMax / 20.0;
@@ -503,7 +504,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     /// <summary>Clamps the current SetPoints to the active software caps and writes them back to the UI and device.</summary>
-    private void ApplySoftLimitsToSetpoints()
+    private async void ApplySoftLimitsToSetpoints()
     {
         double newV = ClampToSoftVoltage(SetVoltage);
         if (newV < SetVoltage)
@@ -513,15 +514,19 @@ public partial class MainViewModel : BaseViewModel
             // typed.
             SetVoltageInput = SetVoltage.ToString(VoltageFormat);
             // The device is sent the clamped value only while connected. Otherwise only the UI
-            // value changes, and the send is not awaited.
-            if (IsConnected) _ = _quaratorService.SetVoltageAsync(SetVoltage);
+            // value changes. A device error is shown in a message box, as for OVP/OCP.
+            if (IsConnected)
+                try { await _quaratorService.SetVoltageAsync(SetVoltage); }
+                catch (Exception ex) { MessageBox.Show("Soft limit error: " + ex.Message, ".: K0R@Dus :."); }
         }
         double newI = ClampToSoftCurrent(SetCurrent);
         if (newI < SetCurrent)
         {
             SetCurrent = newI;
             SetCurrentInput = SetCurrent.ToString(CurrentFormat);
-            if (IsConnected) _ = _quaratorService.SetCurrentAsync(SetCurrent);
+            if (IsConnected)
+                try { await _quaratorService.SetCurrentAsync(SetCurrent); }
+                catch (Exception ex) { MessageBox.Show("Soft limit error: " + ex.Message, ".: K0R@Dus :."); }
         }
     }
 

@@ -487,10 +487,11 @@ namespace BRAVINO.ViewModels
             if (IsConnected && IsOutputOn)
             {
                 _pollSuppressed = true;
-                // Errors are ignored so a preset can still be loaded into the UI when the device
-                // is not responding. Suppression is lifted right after the OFF command, before the
+                // A failed OFF command is shown and the preset is not applied, so new values never
+                // reach a live output. Suppression is lifted right after the OFF command, before the
                 // new values are sent.
-                try { await _quaratorService.SetOutputAsync(false); } catch { }
+                try { await _quaratorService.SetOutputAsync(false); }
+                catch (Exception ex) { _pollSuppressed = false; System.Windows.MessageBox.Show("Preset error: " + ex.Message, ".: K0R@Dus :."); return; }
                 IsOutputOn = false;
                 _pollSuppressed = false;
             }

@@ -315,8 +315,8 @@ namespace BRAVINO.ViewModels
         }
 
         /// <summary>
-        /// Flips OVP and sends the new state to the device; a device error is shown in a message
-        /// box, not rethrown.
+        /// Flips OVP and sends the new state to the device; a device error flips it back and is
+        /// shown in a message box, not rethrown.
         /// </summary>
         private async Task ToggleOvpAsync()
         {
@@ -333,6 +333,7 @@ namespace BRAVINO.ViewModels
             }
             catch (Exception ex)
             {
+                OvpActive = !OvpActive; // the device kept its state
                 System.Windows.MessageBox.Show("OVP error: " + ex.Message, ".: K0R@Dus :.");
             }
         }
@@ -353,6 +354,7 @@ namespace BRAVINO.ViewModels
             }
             catch (Exception ex)
             {
+                OcpActive = !OcpActive; // the device kept its state
                 System.Windows.MessageBox.Show("OCP error: " + ex.Message, ".: K0R@Dus :.");
             }
         }

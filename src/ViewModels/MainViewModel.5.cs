@@ -445,9 +445,9 @@ public partial class MainViewModel : BaseViewModel
         {
             _pollSuppressed = true;
             // The output is switched off before new preset values are written, so they are never
-            // applied to a live output. A failed switch-off is ignored, and IsOutputOn is still
-            // set false.
-            try { await _quaratorService.SetOutputAsync(false); } catch { }
+            // applied to a live output. A failed switch-off is shown and the preset is not applied.
+            try { await _quaratorService.SetOutputAsync(false); }
+            catch (Exception ex) { _pollSuppressed = false; System.Windows.MessageBox.Show("Preset error: " + ex.Message, ".: K0R@Dus :."); return; }
             IsOutputOn = false;
             _pollSuppressed = false;
         }

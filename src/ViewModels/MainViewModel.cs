@@ -185,7 +185,7 @@ public partial class MainViewModel : BaseViewModel
                 // so we get back into this branch and restart the service.
                 // No timer needed — _voiceEnabled flag persists through disconnect.
                 if (value && _voiceEnabled) StartVoiceService();
-                if (!value && _voiceService != null) { StopVoiceService(); _voiceMuted = false; }
+                if (!value && _voiceService != null) { StopVoiceService(); VoiceMuted = false; }
             }
         }
     }
@@ -605,9 +605,8 @@ public partial class MainViewModel : BaseViewModel
             else
             {
                 StopVoiceService();
-                // Mute is reset through the field, so no tooltip notification or log entry is
-                // produced.
-                _voiceMuted = false;
+                // Mute is reset through the property, so the mute button and tooltip follow.
+                VoiceMuted = false;
                 VoiceDebugPanelVisible = false;
             }
         }

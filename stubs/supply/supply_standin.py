@@ -82,7 +82,8 @@ class Supply:
     def handle_kwr(self, c, u, num):
         queries = {"VSET?": f"{self.vset:.3f}", "ISET?": f"{self.iset:.3f}",
                    "VOUT?": f"{self.vout():.3f}", "IOUT?": f"{self.iout():.3f}",
-                   "OVP?": "ON" if self.ovp_on else "OFF", "OCP?": "ON" if self.ocp_on else "OFF",
+                   "OVP?": f"{'ON' if self.ovp_on else 'OFF'},{self.ovp_limit:.2f}",
+                   "OCP?": f"{'ON' if self.ocp_on else 'OFF'},{self.ocp_limit:.3f}",
                    ":SYST:DHCP?": self.net["dhcp"], ":SYST:IPADDRESS?": self.net["ip"],
                    ":SYST:SMASK?": self.net["mask"], ":SYST:GATEWAY?": self.net["gw"],
                    ":SYST:PORT?": self.net["port"]}

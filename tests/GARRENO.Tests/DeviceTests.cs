@@ -82,8 +82,12 @@ public class TextProtocolTests
     public async Task OutputOnAndOffIsReportedByStatusAndReadings()
     {
         using IQuaratorService ka = await Supply.KaSerialAsync();
+        // Voltages still queued when the output is enabled are sent before its values, not after.
+        for (int n = 0; n < 10; n++) await ka.SetVoltageAsync(1.0);
         await ka.EnableOutputWithValuesAsync(5.0, 1.0);
-        Assert.True(await ka.GetOutputStateAsync());
+        Assert.True(await Supply.Eventually(ka.GetOutputStateAsync, on => on));
+        await Task.Delay(300);
+        Assert.Equal(5.0, Supply.State("ka").GetProperty("vset").GetDouble());
         var on = await ka.ReadAllAsync();
         Assert.True(on.outputOn);
         Assert.Equal(5.0, on.voltage);
@@ -112,10 +116,12 @@ public class TextProtocolTests
         using var kwr = await Supply.KwrLanAsync();
         await kwr.SetOvpStateAsync(true);
         await kwr.SetOcpStateAsync(false);
-        Assert.True((await kwr.ReadOvpAsync()).enabled);
+        await kwr.SetOvpLimitAsync(20.5);
+        Assert.Equal((true, 20.5), await kwr.ReadOvpAsync());
         Assert.False((await kwr.ReadOcpAsync()).enabled);
         await kwr.SetOcpStateAsync(true);
-        Assert.True((await kwr.ReadOcpAsync()).enabled);
+        await kwr.SetOcpLimitAsync(1.25);
+        Assert.Equal((true, 1.25), await kwr.ReadOcpAsync());
     }
 
     [Fact]
@@ -202,6 +208,13 @@ public class RidenTests
         Assert.Equal(24.0, riden.GetLastInputVoltage());
         await device.SetOutputAsync(false);
         Assert.False(await device.GetOutputStateAsync());
+
+        // The same service on a standard RD6018 after a disconnect scales by that model (÷100).
+        await device.DisconnectAsync();
+        Assert.True(await device.ConnectAsync(Path.Combine(Supply.Dir, "rd6018-app"), 0));
+        Assert.Contains("RD6018", device.DeviceInfo);
+        await device.SetVoltageAsync(12.34);
+        Assert.Equal(1234, Supply.State("rd6018").GetProperty("regs")[8].GetInt32());
     }
 
     [Fact]

@@ -68,6 +68,40 @@ public class LanguageTests
         var codes = lang.GetAvailableLanguages().Select(l => l.Code).ToList();
         Assert.Equal("pl", codes[0]);
         Assert.Equal("en", codes[1]);
+
+        // A text edited by hand in the AppData file outlives the file shipped in Languages/.
+        var shipped = Path.Combine(AppContext.BaseDirectory, "Languages", "de.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(shipped)!);
+        File.WriteAllText(shipped, "BTN_CONNECT=Verbinden\nBTN_DISCONNECT=Trennen\n");
+        try
+        {
+            var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Garreno");
+            File.WriteAllText(Path.Combine(appData, "de.ini"), "BTN_CONNECT=Anschließen\n");
+            lang.Load("de");
+            Assert.Equal("Anschließen", lang["BTN_CONNECT"]);
+            Assert.Equal("Trennen", lang["BTN_DISCONNECT"]);
+        }
+        finally { File.Delete(shipped); }
+    }
+}
+
+public class VoiceTests
+{
+    [Fact]
+    public void StartKeepsTheUsersVoiceIniWithPhrasesWithoutPlPrefix()
+    {
+        Directory.CreateDirectory(VoiceCommandService.ModelExtractedPathPl);
+        var ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Garreno", "voice.ini");
+        var text = "[START]\r\nzasilacz start\r\nEN:power on\r\n[STOP]\r\nEN:power off\r\n";
+        File.WriteAllText(ini, text);
+        try
+        {
+            // The phrases load before the microphone opens, which fails here (no WinMM).
+            using var voice = new VoiceCommandService();
+            voice.Start();
+            Assert.Equal(text, File.ReadAllText(ini));
+        }
+        finally { Directory.Delete(VoiceCommandService.ModelExtractedPathPl); }
     }
 }
 
