@@ -454,18 +454,7 @@ public sealed class VoiceCommandService : IDisposable
     private static readonly string[] StopKeywords  = new[] { "stop", "wylacz", "zatrzymaj", "zakoncz", "off" };
 
     /// <summary>True jeżeli fraza występuje w tekście na granicy wyrazów — nie wewnątrz innego słowa.</summary>
-    private static bool ContainsPhrase(string text, string phrase)
-    {
-        if (string.IsNullOrEmpty(phrase)) return false;
-        // Każde wystąpienie — pierwsze może leżeć wewnątrz dłuższego słowa.
-        for (int i = text.IndexOf(phrase, StringComparison.Ordinal); i >= 0; i = text.IndexOf(phrase, i + 1, StringComparison.Ordinal))
-        {
-            bool before = i == 0 || text[i - 1] == ' ';
-            bool after  = i + phrase.Length == text.Length || text[i + phrase.Length] == ' ';
-            if (before && after) return true;
-        }
-        return false;
-    }
+    private static bool ContainsPhrase(string text, string phrase) => ContainsWord(text, phrase);
 
     /// <summary>
     /// Match na całe wyrazy w tekście — frazy słupkowe jak "kora dus" działają na stykach spacji.
@@ -474,6 +463,7 @@ public sealed class VoiceCommandService : IDisposable
     {
         if (string.IsNullOrEmpty(word)) return false;
 
+        // Każde wystąpienie — pierwsze może leżeć wewnątrz dłuższego słowa.
         for (int i = text.IndexOf(word, StringComparison.Ordinal); i >= 0; i = text.IndexOf(word, i + 1, StringComparison.Ordinal))
         {
             bool beforeOk = i == 0 || text[i - 1] == ' ';
