@@ -729,7 +729,7 @@ public partial class MainViewModel : BaseViewModel
         set
         {
             SetProperty(ref _voiceDebounceInput, value);
-            if (int.TryParse(value, out int ms) && ms >= VoiceDebugMaxLines && ms <= 30000)
+            if (int.TryParse(value, out int ms) && ms >= 200 && ms <= 30000)
                 VoiceDebounceMs = ms;
         }
     }
@@ -958,7 +958,7 @@ public partial class MainViewModel : BaseViewModel
                 lastEx = new System.Net.Http.HttpRequestException($"{url} → HTTP {(int)resp.StatusCode}");
                 resp.Dispose();
             }
-            catch (Exception ex) { lastEx = ex; continue; }
+            catch (Exception ex) { lastEx = ex; }
         }
         // If every host fails, the last failure is rethrown. If there were no endpoints at all, a
         // generic "no server response" error is thrown.

@@ -244,8 +244,8 @@ namespace BRAVINO.ViewModels
                           (byte)Math.Min(255, c.B + by));
 
         /// <summary>
-        /// An index outside ColorSchemes is ignored. Item1 is not read here. Rest.Item2 to
-        /// Rest.Item4 feed both the indicator and the chart trace colours, and Item7 feeds both the
+        /// An index outside ColorSchemes is ignored. Name is not read here. IndicatorV to
+        /// IndicatorW feed both the indicator and the chart trace colours, and Text feeds both the
         /// text and the button text.
         /// </summary>
         public void ApplyColorScheme(int index)
@@ -257,28 +257,28 @@ namespace BRAVINO.ViewModels
             {
                 // With a skin active the scheme goes into the skin's hex table, keyed by property
                 // name. The backing fields and window resources are not touched.
-                _premiumColors["ThemeMainBg"] = ColorToHex(s.Item2);
-                _premiumColors["ThemePanelBg"] = ColorToHex(s.Item3);
-                _premiumColors["ThemeCardBg"] = ColorToHex(s.Item4);
-                _premiumColors["ThemeChartBg"] = ColorToHex(s.Item5);
-                _premiumColors["ThemeBorderCol"] = ColorToHex(s.Item6);
-                _premiumColors["ThemeText"] = ColorToHex(s.Item7);
-                _premiumColors["ThemeTextMuted"] = ColorToHex(s.Rest.Item1);
-                _premiumColors["IndicatorVColor"] = ColorToHex(s.Rest.Item2);
-                _premiumColors["IndicatorAColor"] = ColorToHex(s.Rest.Item3);
-                _premiumColors["IndicatorWColor"] = ColorToHex(s.Rest.Item4);
-                _premiumColors["VoltageColor"] = ColorToHex(s.Rest.Item2);
-                _premiumColors["CurrentColor"] = ColorToHex(s.Rest.Item3);
-                _premiumColors["PowerColor"] = ColorToHex(s.Rest.Item4);
-                _premiumColors["ThemeButtonText"] = ColorToHex(s.Item7);
-                _premiumColors["ThemeUpDownButtonText"] = ColorToHex(s.Rest.Item5);
-                _premiumColors["ThemeUpDownButtonBg"] = ColorToHex(s.Rest.Item6);
-                _premiumColors["ThemeIconColor"] = ColorToHex(s.Rest.Item7);
-                _premiumColors["ThemeIconButtonBg"] = ColorToHex(s.Rest.Rest.Item1);
-                _premiumColors["ThemeStartButtonText"] = ColorToHex(s.Rest.Rest.Item2);
-                _premiumColors["ThemeStartButtonBg"] = ColorToHex(s.Rest.Rest.Item3);
-                _premiumColors["ThemeConnectButtonText"] = ColorToHex(s.Rest.Rest.Item4);
-                _premiumColors["ThemeConnectButtonBg"] = ColorToHex(s.Rest.Rest.Item5);
+                _premiumColors["ThemeMainBg"] = ColorToHex(s.MainBg);
+                _premiumColors["ThemePanelBg"] = ColorToHex(s.PanelBg);
+                _premiumColors["ThemeCardBg"] = ColorToHex(s.CardBg);
+                _premiumColors["ThemeChartBg"] = ColorToHex(s.ChartBg);
+                _premiumColors["ThemeBorderCol"] = ColorToHex(s.Border);
+                _premiumColors["ThemeText"] = ColorToHex(s.Text);
+                _premiumColors["ThemeTextMuted"] = ColorToHex(s.TextMuted);
+                _premiumColors["IndicatorVColor"] = ColorToHex(s.IndicatorV);
+                _premiumColors["IndicatorAColor"] = ColorToHex(s.IndicatorA);
+                _premiumColors["IndicatorWColor"] = ColorToHex(s.IndicatorW);
+                _premiumColors["VoltageColor"] = ColorToHex(s.IndicatorV);
+                _premiumColors["CurrentColor"] = ColorToHex(s.IndicatorA);
+                _premiumColors["PowerColor"] = ColorToHex(s.IndicatorW);
+                _premiumColors["ThemeButtonText"] = ColorToHex(s.Text);
+                _premiumColors["ThemeUpDownButtonText"] = ColorToHex(s.UpDownBtnText);
+                _premiumColors["ThemeUpDownButtonBg"] = ColorToHex(s.UpDownBtnBg);
+                _premiumColors["ThemeIconColor"] = ColorToHex(s.IconColor);
+                _premiumColors["ThemeIconButtonBg"] = ColorToHex(s.IconBtnBg);
+                _premiumColors["ThemeStartButtonText"] = ColorToHex(s.StartBtnText);
+                _premiumColors["ThemeStartButtonBg"] = ColorToHex(s.StartBtnBg);
+                _premiumColors["ThemeConnectButtonText"] = ColorToHex(s.ConnectBtnText);
+                _premiumColors["ThemeConnectButtonBg"] = ColorToHex(s.ConnectBtnBg);
                 RefreshSkin();
                 SaveSettings();
                 return;
@@ -287,28 +287,28 @@ namespace BRAVINO.ViewModels
             // Fields are set directly so that each setter's own resource write and SaveSettings
             // are skipped. ApplyFullTheme reads these fields, so they must be assigned before it
             // runs.
-            _themeMainBg = s.Item2;
-            _themePanelBg = s.Item3;
-            _themeCardBg = s.Item4;
-            _themeChartBg = s.Item5;
-            _themeBorder = s.Item6;
-            _themeText = s.Item7;
-            _themeTextMuted = s.Rest.Item1;
-            _indicatorVColor = s.Rest.Item2;
-            _indicatorAColor = s.Rest.Item3;
-            _indicatorWColor = s.Rest.Item4;
-            _voltageColor = s.Rest.Item2;
-            _currentColor = s.Rest.Item3;
-            _powerColor = s.Rest.Item4;
-            _themeButtonText = s.Item7;
-            _themeUpDownButtonText = s.Rest.Item5;
-            _themeUpDownButtonBg = s.Rest.Item6;
-            _themeIconButtonBg = s.Rest.Rest.Item1;
-            _themeIconColor = s.Rest.Item7;
-            _themeStartButtonText = s.Rest.Rest.Item2;
-            _themeStartButtonBg = s.Rest.Rest.Item3;
-            _themeConnectButtonText = s.Rest.Rest.Item4;
-            _themeConnectButtonBg = s.Rest.Rest.Item5;
+            _themeMainBg = s.MainBg;
+            _themePanelBg = s.PanelBg;
+            _themeCardBg = s.CardBg;
+            _themeChartBg = s.ChartBg;
+            _themeBorder = s.Border;
+            _themeText = s.Text;
+            _themeTextMuted = s.TextMuted;
+            _indicatorVColor = s.IndicatorV;
+            _indicatorAColor = s.IndicatorA;
+            _indicatorWColor = s.IndicatorW;
+            _voltageColor = s.IndicatorV;
+            _currentColor = s.IndicatorA;
+            _powerColor = s.IndicatorW;
+            _themeButtonText = s.Text;
+            _themeUpDownButtonText = s.UpDownBtnText;
+            _themeUpDownButtonBg = s.UpDownBtnBg;
+            _themeIconButtonBg = s.IconBtnBg;
+            _themeIconColor = s.IconColor;
+            _themeStartButtonText = s.StartBtnText;
+            _themeStartButtonBg = s.StartBtnBg;
+            _themeConnectButtonText = s.ConnectBtnText;
+            _themeConnectButtonBg = s.ConnectBtnBg;
 
             // This also re-sends the current preset label and list item colours, which no scheme
             // changes.

@@ -14,9 +14,9 @@ namespace BRAVINO.ViewModels
     public partial class MainViewModel : BaseViewModel
     {
         // ═══ Color schemes ═══
-        public static readonly (string Name, Color Bg, Color Surface, Color BgInput, Color Border, Color Hover, Color Text,
-            Color TextSecondary, Color TextDim, Color AccentRed, Color AccentOrange, Color AccentBlue,
-            Color RailBg, Color DangerBg, Color, Color, Color, Color, Color)[] ColorSchemes =
+        public static readonly (string Name, Color MainBg, Color PanelBg, Color CardBg, Color ChartBg, Color Border, Color Text,
+            Color TextMuted, Color IndicatorV, Color IndicatorA, Color IndicatorW, Color UpDownBtnText,
+            Color UpDownBtnBg, Color IconColor, Color IconBtnBg, Color StartBtnText, Color StartBtnBg, Color ConnectBtnText, Color ConnectBtnBg)[] ColorSchemes =
         {
             ("Północ", Color.FromRgb(10,10,24), Color.FromRgb(17,17,42), Color.FromRgb(6,6,16), Color.FromRgb(21,21,48),
                 Color.FromRgb(42,42,85), Color.FromRgb(232,232,255),
@@ -55,8 +55,8 @@ namespace BRAVINO.ViewModels
         /// differ in length (eight against six), so an index from one array is not valid for the
         /// other.
         /// </summary>
-        public static readonly (string Name, Color Bg, Color Surface, Color BgInput, Color Border, Color Hover, Color Text,
-            Color TextSecondary, Color AccentRed, Color AccentOrange, Color AccentBlue)[] SettingsColorSchemes =
+        public static readonly (string Name, Color MainBg, Color PanelBg, Color CardBg, Color ChartBg, Color Border, Color Text,
+            Color TextMuted, Color AccentRed, Color AccentOrange, Color AccentBlue)[] SettingsColorSchemes =
         {
             ("Węgiel", Color.FromRgb(26,26,26), Color.FromRgb(37,37,37), Color.FromRgb(30,30,30), Color.FromRgb(34,34,34),
                 Color.FromRgb(51,51,51), Color.FromRgb(229,229,229),

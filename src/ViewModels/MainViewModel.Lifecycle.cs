@@ -453,14 +453,14 @@ public partial class MainViewModel : BaseViewModel
         // manual check.
         if (!License.HasLicense) { await Application.Current.Dispatcher.InvokeAsync(() => { UpdateCheckStatus = autoCheck ? string.Empty : "Aktualizacje wymagają ważnej licencji"; }); return; }
         if (!UpdatesAllowed) { await Application.Current.Dispatcher.InvokeAsync(() => { UpdateCheckStatus = autoCheck ? string.Empty : "Licencja nie pozwala na aktualizacje"; }); return; }
-        await Application.Current.Dispatcher.InvokeAsync(() => { UpdateCheckStatus = (string)Lang["UPD_CHECKING"]; CheckForUpdateCommand?.RaiseCanExecuteChanged(); });
+        await Application.Current.Dispatcher.InvokeAsync(() => { UpdateCheckStatus = Lang["UPD_CHECKING"]; CheckForUpdateCommand?.RaiseCanExecuteChanged(); });
         // After ConfigureAwait(false), every UI change goes through the dispatcher. A null result
         // means no update.
         var info = await BRAVINO.Services.UpdateService.CheckAsync().ConfigureAwait(false);
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             CheckForUpdateCommand?.RaiseCanExecuteChanged();
-            if (info is null) { UpdateCheckStatus = autoCheck ? string.Empty : (string)Lang["UPD_NO_UPDATE"]; return; }
+            if (info is null) { UpdateCheckStatus = autoCheck ? string.Empty : Lang["UPD_NO_UPDATE"]; return; }
             _updateVersion = info.Version;
             _updateUrl = info.Url;
             UpdateAvailableVersion = info.Version;
@@ -476,14 +476,14 @@ public partial class MainViewModel : BaseViewModel
         if (string.IsNullOrEmpty(_updateUrl)) return;
         UpdateConfirmVisible = false;
         IsDownloadingUpdate = true;
-        UpdateCheckStatus = string.Format((string)Lang["UPDATE_DOWNLOADING"], _updateVersion);
+        UpdateCheckStatus = string.Format(Lang["UPDATE_DOWNLOADING"], _updateVersion);
         try
         {
             // Progress<int> posts reports to the context captured when it is created.
             var progress = new Progress<int>(p =>
             {
                 UpdateProgress = p;
-                UpdateCheckStatus = $"{string.Format((string)Lang["UPDATE_DOWNLOADING"], _updateVersion)} {p}%";
+                UpdateCheckStatus = $"{string.Format(Lang["UPDATE_DOWNLOADING"], _updateVersion)} {p}%";
             });
             var installerPath = await BRAVINO.Services.UpdateService.DownloadAsync(_updateUrl, progress).ConfigureAwait(false);
             UpdateCheckStatus = "Zamykanie aplikacji przed instalacją...";
@@ -513,7 +513,7 @@ public partial class MainViewModel : BaseViewModel
             // On any failure before the installer task starts, the view returns to the
             // update-available state.
             IsDownloadingUpdate = false;
-            UpdateCheckStatus = string.Format((string)Lang["UPDATE_AVAILABLE"], _updateVersion);
+            UpdateCheckStatus = string.Format(Lang["UPDATE_AVAILABLE"], _updateVersion);
             System.Windows.MessageBox.Show($"Update install error: {ex.Message}\n{ex}", ".: K0R@Dus :.");
         }
     }

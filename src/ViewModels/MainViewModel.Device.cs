@@ -85,10 +85,10 @@ public partial class MainViewModel : BaseViewModel
                         LogService.Write("[MainViewModel] ✓ RIDEN model detected: " + detectedModel);
                         ToggleOvpCommand?.RaiseCanExecuteChanged();
                         ToggleOcpCommand?.RaiseCanExecuteChanged();
-                    
-                    // The 500 ms pause comes before the first reads after a Riden connect.
-                    await Task.Delay(500);
-                    LogService.Write("[MainViewModel] Stabilization delay complete, ready to read data");
+
+                        // The 500 ms pause comes before the first reads after a Riden connect.
+                        await Task.Delay(500);
+                        LogService.Write("[MainViewModel] Stabilization delay complete, ready to read data");
                     }
                     else
                         LogService.Write("[MainViewModel] ✗ ModbusService connection FAILED on " + address + " - both QuaratorSerialService and ModbusService failed");
@@ -98,10 +98,10 @@ public partial class MainViewModel : BaseViewModel
                     var detectedModel = (_quaratorService as ModbusService)?.CurrentModel ?? "Unknown";
                     LogService.Write("[MainViewModel] ✓ ModbusService connection SUCCESSFUL (pre-selected as RD6018)");
                     LogService.Write("[MainViewModel] ✓ RIDEN model detected: " + detectedModel);
-                    
-                        await Task.Delay(500);
-                        LogService.Write("[MainViewModel] Stabilization delay complete, ready to read data");
-                    }
+
+                    await Task.Delay(500);
+                    LogService.Write("[MainViewModel] Stabilization delay complete, ready to read data");
+                }
 
                 if (ok)
                 {
@@ -147,11 +147,11 @@ public partial class MainViewModel : BaseViewModel
                     // Name-based detection is skipped when the user picked a Riden or KA3010
                     // model. Otherwise DeviceInfo decides: any "KWR" means KWR102, and "KA3005" or
                     // "QUARATOR" means KA3005PS.
-                    var isKoradriven = _deviceModel is DeviceModel.KA3010P or DeviceModel.KA3010PS;
-                    if (_deviceModel != DeviceModel.RD6018 && !isKoradriven)
+                    var isKa3010 = _deviceModel is DeviceModel.KA3010P or DeviceModel.KA3010PS;
+                    if (_deviceModel != DeviceModel.RD6018 && !isKa3010)
                     {
                         var model = DeviceInfo.ToUpperInvariant();
-                        if (model.Contains("KWR102") || model.Contains("KWR"))
+                        if (model.Contains("KWR"))
                             SetDeviceModel(DeviceModel.KWR102);
                         else if (model.Contains("KA3005") || model.Contains("QUARATOR"))
                             SetDeviceModel(DeviceModel.KA3005PS);
@@ -559,10 +559,10 @@ public partial class MainViewModel : BaseViewModel
                         consecutiveFailures = 0;
                         LogService.Write("Heartbeat OK");
                     }
-                    catch (Exception hex)
+                    catch (Exception heartbeatEx)
                     {
                         consecutiveFailures++;
-                        LogService.WriteError($"Heartbeat failed ({consecutiveFailures}/2)", hex);
+                        LogService.WriteError($"Heartbeat failed ({consecutiveFailures}/2)", heartbeatEx);
                         // After two heartbeat failures in a row, the view model is marked
                         // disconnected on the UI thread, because this loop runs off it after
                         // ConfigureAwait(false).
@@ -650,7 +650,7 @@ public partial class MainViewModel : BaseViewModel
         {
             _lastAlertLevel = targetLevel;
             _lastAlertTickMs = now;
-            PlayAlertSound(targetLevel == 2 ? 2 : 1);
+            PlayAlertSound(targetLevel);
         }
     }
 
@@ -746,12 +746,12 @@ public partial class MainViewModel : BaseViewModel
                 }
                 else
                 {
-                    // When the buffer is full, each array shifts left by one double (8 bytes) and
-                    // the new sample goes last. Buffer.BlockCopy handles the overlapping source
-                    // and destination.
-                    Buffer.BlockCopy(_chartVoltage, 8, _chartVoltage, 0, (MaxSamples - 1) * 8);
-                    Buffer.BlockCopy(_chartVoltageOrig, 8, _chartVoltageOrig, 0, (MaxSamples - 1) * 8);
-                    Buffer.BlockCopy(_chartCurrent, 8, _chartCurrent, 0, (MaxSamples - 1) * 8);
+                    // When the buffer is full, each array shifts left by one double and the new
+                    // sample goes last. Buffer.BlockCopy handles the overlapping source and
+                    // destination.
+                    Buffer.BlockCopy(_chartVoltage, sizeof(double), _chartVoltage, 0, (MaxSamples - 1) * sizeof(double));
+                    Buffer.BlockCopy(_chartVoltageOrig, sizeof(double), _chartVoltageOrig, 0, (MaxSamples - 1) * sizeof(double));
+                    Buffer.BlockCopy(_chartCurrent, sizeof(double), _chartCurrent, 0, (MaxSamples - 1) * sizeof(double));
                     _chartVoltage[MaxSamples - 1] = voltageDisplay;
                     _chartVoltageOrig[MaxSamples - 1] = voltage;
                     _chartCurrent[MaxSamples - 1] = currentDisplay;

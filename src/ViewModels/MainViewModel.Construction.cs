@@ -37,9 +37,9 @@ namespace BRAVINO.ViewModels
         /// The three chart arrays share one length, and a sample index points to the same moment in
         /// each, so resizing one means resizing all three.
         /// </summary>
-        private double[] _chartVoltage      = new double[108000];
-        private double[] _chartVoltageOrig  = new double[108000];
-        private double[] _chartCurrent      = new double[108000];
+        private double[] _chartVoltage      = new double[MaxSamples];
+        private double[] _chartVoltageOrig  = new double[MaxSamples];
+        private double[] _chartCurrent      = new double[MaxSamples];
         private string _deviceInfo = string.Empty;
 
         private string _language = "pl";

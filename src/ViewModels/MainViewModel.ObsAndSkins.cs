@@ -10,7 +10,7 @@ using BRAVINO.Services;
 using Garreno.Obs;
 
 // ─────────────────────────────────────────────────────────────────────────────
-// File: ViewModels/MainViewModel.cs
+// File: ViewModels/MainViewModel.ObsAndSkins.cs
 // Purpose: Central state and command container for the QUARATOR display window.
 // ─────────────────────────────────────────────────────────────────────────────
 namespace BRAVINO.ViewModels;
