@@ -22,14 +22,14 @@ namespace BRAVINO.Services
         /// <summary>
         /// Keys match ignoring case. Load replaces this whole dictionary rather than editing it.
         /// </summary>
-        private Dictionary<string, string> _d = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, string> _texts = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// A missing key yields the key in brackets, e.g. "[BTN_OK]", instead of throwing, so
         /// untranslated texts stay visible in the UI. A null key still throws from TryGetValue.
         /// </summary>
         public string this[string key] =>
-            _d.TryGetValue(key, out var v) ? v : $"[{key}]";
+            _texts.TryGetValue(key, out var v) ? v : $"[{key}]";
 
         // Pliki projektowe — nie języki UI
         private static readonly HashSet<string> NonLanguageIniNames =
@@ -75,27 +75,27 @@ namespace BRAVINO.Services
                 // On first run the shipped file is used alone whenever it has at least one entry.
                 // Built-in keys it lacks are not added now; they arrive on the next Load, when the
                 // AppData file exists and the merge branch runs.
-                _d = binDefaults.Count > 0 ? binDefaults : hardcoded;
-                ExportFile(iniPath, _d);
+                _texts = binDefaults.Count > 0 ? binDefaults : hardcoded;
+                ExportFile(iniPath, _texts);
             }
             else
             {
                 // The user's file is the base, so a manual edit survives. Keys it lacks are taken
                 // from the shipped Languages file, and built-in texts fill only the keys still
                 // missing after both.
-                _d = Parse(iniPath);
+                _texts = Parse(iniPath);
 
                 // Uzupelnij wpisami z bin/Languages/, ktorych nie ma w pliku
-                foreach (var kv in binDefaults) if (!_d.ContainsKey(kv.Key)) _d[kv.Key] = kv.Value;
+                foreach (var kv in binDefaults) if (!_texts.ContainsKey(kv.Key)) _texts[kv.Key] = kv.Value;
 
                 // Dodaj ewentualne wpisy hardcoded ktore nadal brakuja
                 foreach (var kv in hardcoded)
-                    if (!_d.ContainsKey(kv.Key)) _d[kv.Key] = kv.Value;
+                    if (!_texts.ContainsKey(kv.Key)) _texts[kv.Key] = kv.Value;
 
                 // Rewriting on every load drops any comments and [section] lines the user added,
                 // writes keys in dictionary order and restores the standard header, so the file
                 // always holds the merged result.
-                ExportFile(iniPath, _d);
+                ExportFile(iniPath, _texts);
             }
 
             // "Item[]" is the property name WPF listens for on indexers, so every binding of the

@@ -47,7 +47,7 @@ namespace BRAVINO.Services
                 // writers or interleave lines.
                 lock (_sync)
                 {
-                    GetWriter()?.WriteLine(line);
+                    GetWriter().WriteLine(line);
                 }
             }
             catch { }
@@ -61,8 +61,8 @@ namespace BRAVINO.Services
         public static void WriteError(string message, Exception? ex = null)
         {
             if (!IsEnabled) return;
-            var line = ex != null ? $" | {ex.GetType().Name}: {ex.Message}" : "";
-            WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] ERROR: {message}{line}");
+            var detail = ex != null ? $" | {ex.GetType().Name}: {ex.Message}" : "";
+            WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] ERROR: {message}{detail}");
         }
 
         public static void ClearLog()

@@ -113,13 +113,13 @@ namespace BRAVINO.Services
 
                     _serialPort = new SerialPort(portName,
                         baudRate: 115200,
-                        parity: System.IO.Ports.Parity.None,
+                        parity: Parity.None,
                         dataBits: 8,
-                        stopBits: System.IO.Ports.StopBits.One);
+                        stopBits: StopBits.One);
 
                     _serialPort.ReadTimeout = MODBUS_TIMEOUT_MS;
                     _serialPort.WriteTimeout = MODBUS_TIMEOUT_MS;
-                    _serialPort.Handshake = System.IO.Ports.Handshake.None;
+                    _serialPort.Handshake = Handshake.None;
 
                     _serialPort.Open();
                     // The connected flag is set only after Open succeeds. A failed Open lands in
@@ -240,7 +240,7 @@ namespace BRAVINO.Services
                     // TX/RX logs in ReadRegistersSync.
                     if (_statusReadCount <= 3)
                     {
-                        var sb = new System.Text.StringBuilder();
+                        var sb = new StringBuilder();
                         sb.Append($"[RIDEN-DUMP #{_statusReadCount}] Model={_currentModel} IsRD6012P={IsRD6012P} Range6A={CurrentRange6A} " +
                                   $"VoltMul={GetVoltageMultiplier()} CurrMul={GetCurrentMultiplier()} " +
                                   $"Block[0x{REG_STATUS_START:X4}+{response.Length}]: ");
@@ -261,7 +261,7 @@ namespace BRAVINO.Services
                         VoltageOut = ToVoltage(response[IDX_VOUT]),
                         CurrentOut = ToCurrent(response[IDX_IOUT]),
                         Power = ToPower(response[IDX_POWER]),
-                        OutputOn = response.Length > IDX_OUTPUT ? response[IDX_OUTPUT] != 0 : false,
+                        OutputOn = response.Length > IDX_OUTPUT && response[IDX_OUTPUT] != 0,
                         VoltageIn = response[IDX_VIN] / 100.0  // input voltage
                     };
 
@@ -825,7 +825,7 @@ namespace BRAVINO.Services
         }
 
         // ── IQuaratorService bridge (thin adapters over existing public methods) ─
-        async System.Threading.Tasks.Task<bool> IQuaratorService.ConnectAsync(string address, int port)
+        async Task<bool> IQuaratorService.ConnectAsync(string address, int port)
         {
             LogService.Write($"[RIDEN] Attempting to connect to {address}...");
             bool connected = Connect(address);
@@ -868,11 +868,11 @@ namespace BRAVINO.Services
             return connected;
         }
 
-        async System.Threading.Tasks.Task IQuaratorService.DisconnectAsync() { Disconnect(); await System.Threading.Tasks.Task.CompletedTask; }
+        async Task IQuaratorService.DisconnectAsync() { Disconnect(); await Task.CompletedTask; }
 
-        async System.Threading.Tasks.Task IQuaratorService.SetVoltageAsync(double voltage) => await SetVoltageAsync(voltage);
+        async Task IQuaratorService.SetVoltageAsync(double voltage) => await SetVoltageAsync(voltage);
 
-        async System.Threading.Tasks.Task IQuaratorService.SetCurrentAsync(double current) => await SetCurrentAsync(current);
+        async Task IQuaratorService.SetCurrentAsync(double current) => await SetCurrentAsync(current);
 
         /// <summary>
         /// Before any successful status read this returns 0.0 rather than null.
@@ -911,9 +911,9 @@ namespace BRAVINO.Services
             return (null, null, null);
         }
 
-        async System.Threading.Tasks.Task IQuaratorService.SetOutputAsync(bool on) => await SetOutputAsync(on);
+        async Task IQuaratorService.SetOutputAsync(bool on) => await SetOutputAsync(on);
 
-        public async System.Threading.Tasks.Task EnableOutputWithValuesAsync(double voltage, double current)
+        public async Task EnableOutputWithValuesAsync(double voltage, double current)
         {
             // Send set values BEFORE turning output ON
             await SetVoltageAsync(voltage);
@@ -921,7 +921,7 @@ namespace BRAVINO.Services
             await SetOutputAsync(true);
         }
 
-        public async System.Threading.Tasks.Task<bool> GetOutputStateAsync()
+        public async Task<bool> GetOutputStateAsync()
         {
             var status = await ReadStatusAsync();
             if (status == null)
@@ -935,7 +935,7 @@ namespace BRAVINO.Services
             return status.OutputOn;
         }
 
-        public async System.Threading.Tasks.Task<string> GetIdentificationAsync() => await System.Threading.Tasks.Task.FromResult(DeviceInfo);
+        public async Task<string> GetIdentificationAsync() => await Task.FromResult(DeviceInfo);
 
         public async Task<(double? voltage, double? current)> ReadSetValuesAsync()
         {
@@ -956,7 +956,7 @@ namespace BRAVINO.Services
                 if (attempt < maxRetries)
                 {
                     LogService.Write($"[RIDEN] ReadSetValuesAsync failed on attempt {attempt}, retrying in 200ms...");
-                    await System.Threading.Tasks.Task.Delay(200).ConfigureAwait(false);
+                    await Task.Delay(200).ConfigureAwait(false);
                 }
             }
 
@@ -964,15 +964,15 @@ namespace BRAVINO.Services
             return (null, null);
         }
 
-        public async Task<QuaratorNetworkSettings?> ReadNetworkSettingsAsync() => await System.Threading.Tasks.Task.FromResult<QuaratorNetworkSettings?>(null); // Riden: no network in Modbus
-        public async Task ApplyNetworkSettingsAsync(bool dhcp, string ip, string mask, string gw) => await System.Threading.Tasks.Task.CompletedTask;
-        public async Task<(bool enabled, double? value)> ReadOvpAsync() => await System.Threading.Tasks.Task.FromResult((false, (double?)null));
-        public async Task<(bool enabled, double? value)> ReadOcpAsync() => await System.Threading.Tasks.Task.FromResult((false, (double?)null));
-        public async System.Threading.Tasks.Task SetOvpLimitAsync(double limit) => await System.Threading.Tasks.Task.CompletedTask;
-        public async System.Threading.Tasks.Task SetOcpLimitAsync(double limit) => await System.Threading.Tasks.Task.CompletedTask;
-        public async System.Threading.Tasks.Task SetOvpStateAsync(bool enabled) => await System.Threading.Tasks.Task.CompletedTask;
-        public async System.Threading.Tasks.Task SetOcpStateAsync(bool enabled) => await System.Threading.Tasks.Task.CompletedTask;
-        public async System.Threading.Tasks.Task SetPanelLockAsync(bool locked) => await System.Threading.Tasks.Task.CompletedTask;
+        public async Task<QuaratorNetworkSettings?> ReadNetworkSettingsAsync() => await Task.FromResult<QuaratorNetworkSettings?>(null); // Riden: no network in Modbus
+        public async Task ApplyNetworkSettingsAsync(bool dhcp, string ip, string mask, string gw) => await Task.CompletedTask;
+        public async Task<(bool enabled, double? value)> ReadOvpAsync() => await Task.FromResult((false, (double?)null));
+        public async Task<(bool enabled, double? value)> ReadOcpAsync() => await Task.FromResult((false, (double?)null));
+        public async Task SetOvpLimitAsync(double limit) => await Task.CompletedTask;
+        public async Task SetOcpLimitAsync(double limit) => await Task.CompletedTask;
+        public async Task SetOvpStateAsync(bool enabled) => await Task.CompletedTask;
+        public async Task SetOcpStateAsync(bool enabled) => await Task.CompletedTask;
+        public async Task SetPanelLockAsync(bool locked) => await Task.CompletedTask;
 
         /// <summary>
         /// RIDEN device status object

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using BRAVINO.Models;
-using LogService = BRAVINO.Services.LogService;
 
 namespace BRAVINO.Services
 {
@@ -322,7 +321,7 @@ namespace BRAVINO.Services
                 byte? status = IsKWR102 ? null : await QueryByteInternalAsync("STATUS?");
                 // Bit 0x40 of the STATUS byte is read as the output-on flag; a missing byte yields
                 // null rather than false.
-                bool? outputOn = status.HasValue ? (bool?)((status.Value & 0x40) != 0) : null;
+                bool? outputOn = status.HasValue ? (status.Value & 0x40) != 0 : null;
 
                 if (LogService.IsEnabled)
                     Log($"ReadAll => V={(vOk ? v.ToString("F3", IC) : $"FAIL('{vStr}')")}  " +
@@ -427,7 +426,7 @@ namespace BRAVINO.Services
 
         /// <summary>Vrátí dostupné sériové porty.</summary>
         public static string[] GetAvailablePorts()
-            => System.IO.Ports.SerialPort.GetPortNames().OrderBy(p => p).ToArray();
+            => SerialPort.GetPortNames().OrderBy(p => p).ToArray();
 
         // ── OVP/OCP čtení stavu a limitu ────────────────────────────────────
         // KWR102: OVP? / OCP? — stav (ON/OFF) a limit
@@ -440,8 +439,7 @@ namespace BRAVINO.Services
                 if (!IsConnected) return (false, null);
                 if (IsKWR102)
                 {
-                    var stateCmd = "OVP?";
-                    var state = await QueryInternalAsync(stateCmd);
+                    var state = await QueryInternalAsync("OVP?");
                     bool enabled = state.Contains("ON", StringComparison.OrdinalIgnoreCase);
                     // One OVP? reply holds both: enabled is true when it contains "ON", and the
                     // limit is the number left once the ON/OFF word and separators are taken out.
@@ -456,8 +454,7 @@ namespace BRAVINO.Services
                 }
                 else
                 {
-                    var cmd = "OVP1?";
-                    var resp = await QueryInternalAsync(cmd);
+                    var resp = await QueryInternalAsync("OVP1?");
                     double? limit = null;
                     if (double.TryParse(resp.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                         limit = d;
@@ -477,8 +474,7 @@ namespace BRAVINO.Services
                 if (!IsConnected) return (false, null);
                 if (IsKWR102)
                 {
-                    var stateCmd = "OCP?";
-                    var state = await QueryInternalAsync(stateCmd);
+                    var state = await QueryInternalAsync("OCP?");
                     bool enabled = state.Contains("ON", StringComparison.OrdinalIgnoreCase);
                     // One OCP? reply holds both: enabled is true when it contains "ON", and the
                     // limit is the number left once the ON/OFF word and separators are taken out.
@@ -491,8 +487,7 @@ namespace BRAVINO.Services
                 }
                 else
                 {
-                    var cmd = "OCP1?";
-                    var resp = await QueryInternalAsync(cmd);
+                    var resp = await QueryInternalAsync("OCP1?");
                     double? limit = null;
                     if (double.TryParse(resp.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                         limit = d;
@@ -517,12 +512,12 @@ namespace BRAVINO.Services
                     // KWR102, LF for KA/KD limits and CR for KA/KD states, rather than relying on
                     // the transport's newline handling.
                     var cmd = "OVP:" + limit.ToString("F3", IC) + "\r\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
                 else
                 {
                     var cmd = "OVP1:" + limit.ToString("F3", IC) + "\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
             }
             finally { _lock.Release(); }
@@ -537,12 +532,12 @@ namespace BRAVINO.Services
                 if (IsKWR102)
                 {
                     var cmd = "OCP:" + limit.ToString("F3", IC) + "\r\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
                 else
                 {
                     var cmd = "OCP1:" + limit.ToString("F3", IC) + "\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
             }
             finally { _lock.Release(); }
@@ -560,12 +555,12 @@ namespace BRAVINO.Services
                 if (IsKWR102)
                 {
                     var cmd = "OVP:" + (enabled ? "ON" : "OFF") + "\r\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
                 else
                 {
                     var cmd = "OVP" + (enabled ? "1" : "0") + "\r";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
             }
             finally { _lock.Release(); }
@@ -580,12 +575,12 @@ namespace BRAVINO.Services
                 if (IsKWR102)
                 {
                     var cmd = "OCP:" + (enabled ? "ON" : "OFF") + "\r\n";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
                 else
                 {
                     var cmd = "OCP" + (enabled ? "1" : "0") + "\r";
-                    await _transport?.WriteRawAsync(cmd)!;
+                    await _transport!.WriteRawAsync(cmd);
                 }
             }
             finally { _lock.Release(); }

@@ -59,7 +59,7 @@ namespace BRAVINO.Services
                 foreach (var key in Premium.Value.Keys.OfType<object>())
                 {
                     // "Color." entries are raw colours for ColorFor, not window resources.
-                    if (key is string wireKey && wireKey.StartsWith("Color.", System.StringComparison.Ordinal)) continue;
+                    if (key is string keyName && keyName.StartsWith("Color.", System.StringComparison.Ordinal)) continue;
                     // Only the first premium apply records originals, so repeated applies never
                     // save premium values as originals.
                     if (!originals.Values.ContainsKey(key))

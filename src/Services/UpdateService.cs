@@ -31,14 +31,7 @@ public class UpdateService
 
     static UpdateService()
     {
-        try
-        {
-            _http = BuildHttpClient();
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        _http = BuildHttpClient();
     }
 
     private static HttpClient BuildHttpClient()
@@ -64,17 +57,17 @@ public class UpdateService
             // .ConfigureAwait(false) na każdym await: serwis pracuje w taskach backgroundowych,
             // przywracanie kontekstu synchronizacji WPF byłoby zbędne.
             string? json = null;
-            foreach (var baseUrl in ServerEndpoints.UrlsFor("/version.json"))
+            foreach (var url in ServerEndpoints.UrlsFor("/version.json"))
             {
                 try
                 {
-                    LogService.Write($"[UpdateService] Checking for updates from {baseUrl}...");
-                    json = await _http.GetStringAsync($"{baseUrl}?t={timestamp}").ConfigureAwait(false);
+                    LogService.Write($"[UpdateService] Checking for updates from {url}...");
+                    json = await _http.GetStringAsync($"{url}?t={timestamp}").ConfigureAwait(false);
                     break;
                 }
                 catch (Exception ex)
                 {
-                    LogService.Write($"[UpdateService] {baseUrl} unreachable: {ex.Message}");
+                    LogService.Write($"[UpdateService] {url} unreachable: {ex.Message}");
                 }
             }
             if (json == null)
