@@ -13,10 +13,10 @@ namespace BRAVINO
         public ColorPickerWindow(Color initial)
         {
             InitializeComponent();
-            Show(initial);
+            ShowColor(initial);
         }
 
-        private void Show(Color color)
+        private void ShowColor(Color color)
         {
             _updating = true;
             SliderA.Value = color.A;
@@ -32,13 +32,13 @@ namespace BRAVINO
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_updating || HexBox == null) return;
-            Show(Color.FromArgb((byte)SliderA.Value, (byte)SliderR.Value, (byte)SliderG.Value, (byte)SliderB.Value));
+            ShowColor(Color.FromArgb((byte)SliderA.Value, (byte)SliderR.Value, (byte)SliderG.Value, (byte)SliderB.Value));
         }
 
         private void HexBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            try { Show((Color)ColorConverter.ConvertFromString(HexBox.Text.Trim())); }
-            catch (System.FormatException) { Show(SelectedColor); }
+            try { ShowColor((Color)ColorConverter.ConvertFromString(HexBox.Text.Trim())); }
+            catch (System.FormatException) { ShowColor(SelectedColor); }
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)

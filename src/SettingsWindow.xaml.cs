@@ -88,7 +88,7 @@ namespace BRAVINO
                 DialogResult = true;
         }
 
-        // PAKIET K — Ctrl+V w polach email i key
+        // Ctrl+V w polach email i key
         private void LicenseEmailTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (sender is TextBox textBox)
@@ -352,7 +352,7 @@ namespace BRAVINO
             var dlg = new ColorPickerWindow(init) { Owner = this };
             // Returns null when the picker is cancelled or closed, and callers then leave the
             // colour unchanged.
-            return dlg.ShowDialog() == true ? dlg.SelectedColor : (Color?)null;
+            return dlg.ShowDialog() == true ? dlg.SelectedColor : null;
         }
 
         private void WindowMode_Narrow_Click(object sender, RoutedEventArgs e) { }
