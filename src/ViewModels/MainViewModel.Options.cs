@@ -178,7 +178,7 @@ public partial class MainViewModel : BaseViewModel
         SaveSettings();
     }
 
-    // Chart additions
+    // Chart recording
     public bool IsChartRecording
     {
         get => _isChartRecording;
